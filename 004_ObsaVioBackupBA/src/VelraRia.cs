@@ -1,0 +1,222 @@
+namespace ObsaVio.BackupBA
+{
+    using System;
+    using System.Threading;
+    using System.Windows;
+    using System.Windows.Interop;
+    using System.Windows.Threading;
+    using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+    using MVVM;
+    using WDLocale;
+    using ObsaVio.BackupBA.Commands;
+    using ObsaVio.BackupBA.Models;
+    using ObsaVio.BackupBA.ViewModels;
+    using ObsaVio.IO;
+
+    public class VelraRia : BootstrapperApplication
+    {
+        public static Dispatcher Dispatcher { get; set; }
+
+        public static InstallModelWindow View { get; set; }
+
+        public static InstallModel Model { get; private set; }
+
+        public static InstallViewModel rootViewModel = null;
+
+        public static bool IsSmartWareInstalled { get; set; }
+
+        /// <summary>
+        /// True above Windows 6.0; at exactly 6.0 only when ServicePack parses as an integer of 2
+        /// or more. Any failure counts as unsupported.
+        /// </summary>
+        private bool IsSupportedOS
+        {
+            get
+            {
+                try
+                {
+                    var spversion = int.MinValue;
+                    var refver = new Version(6, 0);
+                    /* Windows Vista SP2 version */
+
+                    if (Environment.OSVersion.Version > refver)
+                        return true;
+                    else if (Environment.OSVersion.Version == refver)
+                    {
+                        Engine.Log(LogLevel.Error, "IsSupportedOS Major.Minor: " + Environment.OSVersion.Version.Major + "." + Environment.OSVersion.Version.Minor);
+
+                        // Only a purely numeric ServicePack string parses here; any other form
+                        // leaves the check false.
+                        if (int.TryParse(Environment.OSVersion.ServicePack, out spversion))
+                        {
+                            if (spversion >= 2)
+                            {
+                                Engine.Log(LogLevel.Error, "IsSupportedOS SP: " + spversion);
+                                return true;
+                            }
+                            else
+                            {
+                                return false;
+                            }
+                        }
+                        else
+                        {
+                            return false;
+                        }
+                    }
+                    else
+                        return false;
+                }
+                catch
+                {
+                    return false;
+                }
+            }
+        }
+
+        private EventWaitHandle wait = new EventWaitHandle(false, EventResetMode.ManualReset);
+
+        private static Mutex _singleton = null;
+
+        public static string sSmartWare14UpgradeCodeX86 = "{E69D2FCC-1127-471F-B5D2-7909A6C042E0}";
+        public static string sSmartWare14UpgradeCodeX64 = "{5836C6F9-9BEB-4A61-A98F-A27F95D09CE7}";
+        public static string sSmartWareUpgradeCode = "{FA9A7E5F-22EE-4293-B0D9-3724E4439792}";
+
+        /// <summary>
+        /// Any one of the three upgrade codes reporting an installed version counts as the related
+        /// product being present.
+        /// </summary>
+        private void DetectSmartWare()
+        {
+            if ((Msi.GetInstalledVersion(sSmartWare14UpgradeCodeX86) == null) &&
+                (Msi.GetInstalledVersion(sSmartWare14UpgradeCodeX64) == null) &&
+                (Msi.GetInstalledVersion(sSmartWareUpgradeCode) == null))
+            {
+                IsSmartWareInstalled = false;
+            }
+            else
+                IsSmartWareInstalled = true;
+        }
+
+        protected override void Run()
+        {
+            try
+            {
+                this.Engine.Log(LogLevel.Verbose, "Launching custom VelraRia UX");
+
+                var dispatcher = Dispatcher.CurrentDispatcher;
+                ObservableObject.Dispatcher = dispatcher;
+                Dispatcher = dispatcher;
+
+                Model = new InstallModel(this);
+                // The mutex name joins the version fields with no separator, so only a copy of
+                // this same version is blocked; a different version gets a different name and can
+                // run alongside.
+                _singleton = new Mutex(true, "VelraRia" + Model.Version.Major + Model.Version.Minor + Model.Version.Revision + Model.Version.Build);
+                // A zero timeout makes this a non-blocking probe: if another copy already owns the
+                // mutex, Run returns at once and the finally block still calls Engine.Quit(0).
+                if (!_singleton.WaitOne(TimeSpan.Zero, true))
+                {
+                    //There is already another instance running!
+                    return;
+                }
+
+                DetectSmartWare();
+
+                rootViewModel = new InstallViewModel(Model);
+                // Detect what's already on the machine
+                Engine.Detect();
+
+                // Below the minimum OS, a run without passive or full display only logs and exits;
+                // with a UI, the message box further down reports it instead.
+                if (!IsSupportedOS)
+                {
+                    if (Model.Command.Display < Display.Passive)
+                    {
+                        Engine.Log(LogLevel.Verbose, "OS must be >= Vista SP2 (6.0 service pack 2).");
+                        return;
+                    }
+                }
+                // Show the UI only when running with passive or full display
+                if (Model.Command.Display >= Display.Passive)
+                {
+                    // Blocks until detection has signalled completion, so the page choice below
+                    // can rely on the detection-driven Model values such as _gInstalled, Downgrade
+                    // and Upgrade.
+                    Model.DetectCompleteEvent.WaitOne();
+                    
+                    
+                    Engine.Log(LogLevel.Verbose, "Creating a UI.");
+
+                    View = new InstallModelWindow();
+
+                    // Set the window handle to be the UI to make sure any dialogs are created properly parentd
+                    Model.hwnd = new WindowInteropHelper(View).Handle;
+
+                    // Setup to shut down the dispatcher when the window closes.
+                    var viewDispatcher = View.Dispatcher;
+                    // Both dispatcher references are switched to the window's dispatcher, so the
+                    // Dispatcher.Run at the end pumps the same dispatcher that View.Closed shuts
+                    // down.
+                    ObservableObject.Dispatcher = viewDispatcher;
+                    Dispatcher = viewDispatcher;
+
+                    View.Loaded += (sender, e) =>
+                    {
+                        // Close the splash screen when the main window is visible
+                        Model.Engine.CloseSplashScreen();
+                    };
+                    // Shutting down the dispatcher ends Dispatcher.Run, which lets Run reach
+                    // Engine.Quit.
+                    View.Closed += (sender, e) =>{ View.Dispatcher.InvokeShutdown(); };
+                    if (IsSupportedOS == false)
+                    {
+                        MessageBox.Show(LocaleMgr.Instance.LookupString("MINIMUM_OS_TXT", "WDBackup"), "", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        Engine.Log(LogLevel.Verbose, "OS must be >= Vista SP2 (6.0 service pack 2).");
+                        return;
+                    }
+                    else if (Model.Command.Action == LaunchAction.Uninstall || Model._gInstalled == true)
+                    {
+                        rootViewModel.CurrentPage = new UninstallViewModel(Model, rootViewModel);
+                    }
+                    else
+                    {
+                        if (Model.Downgrade == true)
+                        {
+                            rootViewModel.CurrentPage = new DowngradeViewModel(Model, rootViewModel);
+                        }
+                        else if ((Model.Command.Action == LaunchAction.Install) &&
+                            (Model.Upgrade == true))
+                        {
+                            rootViewModel.CurrentPage = new UpgradeViewModel(Model, rootViewModel);
+                        }
+                        else
+                        {
+                            rootViewModel.CurrentPage = new WelcomeViewModel(Model, rootViewModel);
+                        }
+                    }
+
+                    View.DataContext = rootViewModel;
+                    View.Show();
+                }
+
+                // Without a window this runs the dispatcher captured at the start, so a silent run
+                // stays here until something else shuts that dispatcher down.
+                Dispatcher.Run();
+            }
+            catch (Exception updateErr)
+            {
+                Engine.Log(LogLevel.Error, updateErr.ToString());
+            }
+            finally
+            {
+                // Runs on every path, including the single-instance and OS-check early returns,
+                // and always reports exit code 0.
+                Engine.Quit(0);
+            }
+
+        }
+
+        public delegate void SimpleDelegate();
+    }
+}
