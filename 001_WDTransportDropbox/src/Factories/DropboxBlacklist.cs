@@ -11,7 +11,7 @@ namespace WDTransportDropbox.Factories
     /// BlacklistType regex; the sample BlacklistType string below must keep matching that pattern.
     /// </summary>
     [Export(typeof(IBlacklist))]
-    [ExportMetadata("BlacklistType", @"^[dD][rR][oO][pP][bB][oO][xX]:[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}\\\\.+\\\\.*$")]
+    [ExportMetadata("BlacklistType", @"^[dD][rR][oO][pP][bB][oO][xX]:[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}\\.+\\.*$")]
     public class DropboxBlacklist : BaseBlacklist
     {
         public static string BlacklistType = @"dropbox:12345678-1234-1234-1234-123456789abc\dropbox\";

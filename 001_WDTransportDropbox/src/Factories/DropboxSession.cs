@@ -399,9 +399,9 @@ namespace WDTransportDropbox.Factories
 
             if (!TryGetHasValidCredentials())
             {
-                bool? rVal = GetAccessToken(new Uri("https://api.dropbox.com/1/oauth/request_token")
-                    , new Uri("https://www.dropbox.com/1/oauth/authorize")
-                    , new Uri("https://api.dropbox.com/1/oauth/access_token")
+                bool? rVal = GetAccessToken(new Uri(DropboxAPI.GetSetting("RequestTokenURL", "https://api.dropbox.com/1/oauth/request_token"))
+                    , new Uri(DropboxAPI.GetSetting("AuthorizeURL", "https://www.dropbox.com/1/oauth/authorize"))
+                    , new Uri(DropboxAPI.GetSetting("AccessTokenURL", "https://api.dropbox.com/1/oauth/access_token"))
                     , requestCredentials);
 
                 if (rVal != null && rVal.Value)

@@ -420,9 +420,18 @@ namespace WDTransportDropbox.Functions
 		{
 			get
 			{
-				return "https://api{0}.dropbox.com/1/{1}";
+				return GetSetting("BaseURL", "https://api{0}.dropbox.com/1/{1}");
 				// -content for filecontent, plain for others
 			}
+		}
+		/// <summary>
+		/// The value of an appSettings key of the plugin's config file, or defaultValue when it is
+		/// missing.
+		/// </summary>
+		public static string GetSetting(string key, string defaultValue)
+		{
+			KeyValueConfigurationElement setting = ConfigCollection[key];
+			return setting == null ? defaultValue : setting.Value;
 		}
 		/// <summary>
 		/// Helper for generating all requests.
@@ -491,9 +500,8 @@ namespace WDTransportDropbox.Functions
 				}
 				else
 				{
-					// Replace removes every occurrence of the name, not just the last segment. The
-					// parent folder is then searched for the name, with at most 10 hits.
-					String folder = path.Replace(fileName, string.Empty);
+					// The parent folder is searched for the name, with at most 10 hits.
+					String folder = path.Substring(0, path.LastIndexOf(fileName, StringComparison.Ordinal));
 					string res = Search(session, folder, fileName, false, 10 /*10 is an arbitrary number*/);
 					if (string.IsNullOrEmpty(res))
 					{
@@ -545,26 +553,29 @@ namespace WDTransportDropbox.Functions
 			string responseString = SendRequestGetResponseString(session, action, "POST", new HttpStatusCode[0]);
 			DeltaInfoItem result = JsonHelper.Deserialize<DeltaInfoItem>(responseString);
 			// The flags are read again from the raw text: splitting on "[[" and "]]" leaves the
-			// entries text at index 1. Each entry's name is located in that text, and the first
-			// {...} after it is parsed as metadata.
+			// entries text at index 1. Each entry's quoted name is located in that text after the
+			// previous entry's, and the first {...} after it is parsed as metadata.
 			string[] deltas = responseString.Split(new string[] { "[[", "]]" }, StringSplitOptions.RemoveEmptyEntries);
 			if (deltas.Length > 2)
 			{
 				string entireString = deltas[1];
+				int searchFrom = 0;
 				for (int i = 0; i < result.Entries.Count; i++)
 				{
-					// An entry with one element has no metadata slot to overwrite.
-					if (result.Entries[i].Length == 1)
+					// An entry with one element, or a deleted one (null metadata), has no metadata
+					// to read.
+					if (result.Entries[i].Length == 1 || result.Entries[i][1] == null)
 					{
 						continue;
 					}
-					string name = result.Entries[i][0].ToString();
-					int startIndex = entireString.IndexOf(name, 0, StringComparison.InvariantCultureIgnoreCase);
+					string name = "\"" + result.Entries[i][0].ToString() + "\"";
+					int startIndex = entireString.IndexOf(name, searchFrom, StringComparison.InvariantCultureIgnoreCase);
 					// A name not found in the raw text leaves its entry as deserialized.
 					if (-1 == startIndex)
 					{
 						continue;
 					}
+					searchFrom = startIndex + name.Length;
 					deltas = entireString.Substring(startIndex).Split(new char[] { '{', '}' }, StringSplitOptions.None);
 					if (deltas.Length > 2)
 					{
@@ -829,7 +840,7 @@ namespace WDTransportDropbox.Functions
 		#region HttpHelpers
 		public static Uri GetUri(string url)
 		{
-			if (!url.StartsWith("https://"))
+			if (!url.StartsWith("https://") && !url.StartsWith("http://"))
 			{
 				url = string.Format(BaseURL, string.Empty, url);
 			}

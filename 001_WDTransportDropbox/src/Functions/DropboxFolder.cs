@@ -61,6 +61,7 @@ namespace WDTransportDropbox.Functions
             Name = name.TrimEnd("\\/".ToCharArray());
 
             Session = parent.Session;
+            Parent = parent;
             if(PathHelper.IsRooted(name))
                 TransportPath = Name + System.IO.Path.DirectorySeparatorChar;
             else

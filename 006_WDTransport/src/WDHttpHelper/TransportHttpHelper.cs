@@ -20,19 +20,25 @@ namespace WDHttpHelper
     {
         private static readonly Regex AbstractRoot = new Regex(@"^\w+:[^\\/]*[\\/]");
 
+        private readonly string _rootFolder;
+
         public TransportHttpHelper(KeyValueConfigurationCollection settings, string rootFolder)
         {
+            _rootFolder = rootFolder;
         }
 
         /// <summary>
-        /// The service path of a transport path: "dropbox:id\dropbox\a\b" gives "\dropbox\a\b";
-        /// a relative path is returned as it is, with backslashes.
+        /// Backslashed service paths: a transport path loses its abstract root ("dropbox:id\dropbox\a"
+        /// gives "\dropbox\a"); a relative path stays relative, less a leading root folder
+        /// ("dropbox\a\b" gives "a\b", as the journal hands it to the root folder).
         /// </summary>
         public string ConvertPath(string basePath, string path)
         {
             path = path.Replace('/', '\\');
             Match root = AbstractRoot.Match(path);
-            return root.Success ? "\\" + path.Substring(root.Length) : path;
+            if (root.Success)
+                return "\\" + path.Substring(root.Length);
+            return path.StartsWith(_rootFolder + "\\", StringComparison.OrdinalIgnoreCase) ? path.Substring(_rootFolder.Length + 1) : path;
         }
 
         /// <summary>
