@@ -35,7 +35,7 @@ namespace TransportExample
             }
             catch (Exception e)
             {
-                Console.Error.WriteLine("{0}: {1}", e.GetType().Name, e.Message);
+                Console.Error.WriteLine("{0}: {1}", e.GetType().Name, e.Message); if (Environment.GetEnvironmentVariable("TRACE") != null) Console.Error.WriteLine(e);
                 return 1;
             }
         }

@@ -18,11 +18,17 @@ namespace ElsaVio
     /// </summary>
     public class BaiduRestCaller
     {
-        public const string OAuth2Url = "https://openapi.baidu.com/oauth/2.0";
-        public const string UsersUrl = "https://openapi.baidu.com/rest/2.0/passport/users";
-        public const string PcsApi2Url = "https://pcs.baidu.com/rest/2.0/pcs";
-        public const string DownloadUrl = "https://d.pcs.baidu.com/rest/2.0/pcs";
-        public const string UploadUrl = "https://c.pcs.baidu.com/rest/2.0/pcs";
+        /// <summary>
+        /// What goes before each service's host name: "https://" (the default) reaches the service;
+        /// "http://127.0.0.1:8080/" a stand-in that serves each host under a folder of its name.
+        /// </summary>
+        public static string ServiceRoot { get; set; } = "https://";
+
+        public static string OAuth2Url { get { return ServiceRoot + "openapi.baidu.com/oauth/2.0"; } }
+        public static string UsersUrl { get { return ServiceRoot + "openapi.baidu.com/rest/2.0/passport/users"; } }
+        public static string PcsApi2Url { get { return ServiceRoot + "pcs.baidu.com/rest/2.0/pcs"; } }
+        public static string DownloadUrl { get { return ServiceRoot + "d.pcs.baidu.com/rest/2.0/pcs"; } }
+        public static string UploadUrl { get { return ServiceRoot + "c.pcs.baidu.com/rest/2.0/pcs"; } }
 
         public BaiduRestCaller(Throttler throttler)
         {
@@ -177,6 +183,11 @@ namespace ElsaVio
                 {
                     stream.Write(Body, 0, Body.Length);
                 }
+            }
+            else
+            {
+                // Said outright: Mono sends no length for an empty body, and servers refuse that.
+                request.ContentLength = 0;
             }
         }
 

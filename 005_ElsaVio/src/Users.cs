@@ -31,7 +31,7 @@ namespace ElsaVio
 
             // User details live under the passport path, not the default API base, so the URL is
             // overridden after the caller is created.
-            caller.ApiUrl = "https://openapi.baidu.com/rest/2.0/passport/users";
+            caller.ApiUrl = BaiduRestCaller.UsersUrl;
             UserInformation response = caller.GetRequest(typeof(UserInformation)) as UserInformation;
             return response;
         }

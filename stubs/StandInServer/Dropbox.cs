@@ -23,7 +23,7 @@ namespace StandInServer
         public const string ApplicationSecret = "YOUR_APPLICATION_SECRET";
         public const string DisplayName = "Stand-in User";
 
-        private readonly string _root;
+        private readonly Store _store;
         private readonly string _state;
         private readonly object _sync = new object();
         /// <summary>
@@ -34,11 +34,9 @@ namespace StandInServer
         /// <param name="folder">data: files/ is the user's Dropbox; tokens, uploads and cursors are kept beside it</param>
         public Dropbox(string folder)
         {
-            _root = Path.Combine(folder, "files");
+            _store = new Store(folder);
             _state = folder;
-            Directory.CreateDirectory(_root);
             Directory.CreateDirectory(Path.Combine(_state, "uploads"));
-            Directory.CreateDirectory(Path.Combine(_state, "cursors"));
         }
 
         public bool Handle(HttpListenerContext context)
@@ -69,20 +67,20 @@ namespace StandInServer
             switch (segments[2])
             {
                 case "account":
-                    long used = Directory.EnumerateFiles(_root, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
-                    long quota = used + new DriveInfo(Path.GetPathRoot(Path.GetFullPath(_root))).AvailableFreeSpace;
+                    long used = _store.Used();
+                    long quota = used + new DriveInfo(Path.GetPathRoot(_store.Root)).AvailableFreeSpace;
                     Json(context, string.Format("{{\"display_name\": {0}, \"uid\": \"1\", \"country\": \"\", \"referral_link\": \"\", \"quota_info\": {{\"quota\": {1}, \"normal\": {2}, \"shared\": 0}}}}",
                         Server.Json(DisplayName), quota, used));
                     break;
                 case "metadata":
-                    var item = Find(query["path"]);
+                    var item = _store.Find(query["path"]);
                     if (item == null)
                         Server.Reply(context, 404, "{\"error\": \"Path not found\"}", "application/json");
                     else
                         Json(context, Meta(item, query["list"] == "true"));
                     break;
                 case "search":
-                    var folder = Find(query["path"]) as DirectoryInfo;
+                    var folder = _store.Find(query["path"]) as DirectoryInfo;
                     int limit = int.Parse(query["file_limit"] ?? "1000");
                     var hits = folder == null ? new FileSystemInfo[0] : folder.EnumerateFileSystemInfos("*", SearchOption.AllDirectories)
                         .Where(i => i.Name.IndexOf(query["query"], StringComparison.OrdinalIgnoreCase) >= 0).Take(limit);
@@ -95,7 +93,7 @@ namespace StandInServer
                     Delta(context, query["cursor"]);
                     break;
                 case "files":
-                    var file = Find(ApiPath(segments, 4)) as FileInfo;
+                    var file = _store.Find(ApiPath(segments, 4)) as FileInfo;
                     if (file == null)
                         Server.Reply(context, 404, "{\"error\": \"File not found\"}", "application/json");
                     else
@@ -111,7 +109,7 @@ namespace StandInServer
                         Server.Reply(context, 400, "{\"error\": \"Invalid upload_id\"}", "application/json");
                         break;
                     }
-                    string target = Local(ApiPath(segments, 4));
+                    string target = _store.Local(ApiPath(segments, 4));
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     File.Copy(upload, target, true);
                     File.Delete(upload);
@@ -127,16 +125,16 @@ namespace StandInServer
         {
             if (operation == "create_folder")
             {
-                if (Find(query["path"]) != null)
+                if (_store.Find(query["path"]) != null)
                 {
                     Server.Reply(context, 403, "{\"error\": \"There is already a folder at the given destination\"}", "application/json");
                     return;
                 }
-                var created = Directory.CreateDirectory(Local(query["path"]));
+                var created = Directory.CreateDirectory(_store.Local(query["path"]));
                 Json(context, Meta(created, false));
                 return;
             }
-            var item = Find(operation == "move" ? query["from_path"] : query["path"]);
+            var item = _store.Find(operation == "move" ? query["from_path"] : query["path"]);
             if (item == null)
             {
                 Server.Reply(context, 404, "{\"error\": \"Path not found\"}", "application/json");
@@ -153,7 +151,7 @@ namespace StandInServer
             }
             else if (operation == "move")
             {
-                string to = Local(query["to_path"]);
+                string to = _store.Local(query["to_path"]);
                 if (File.Exists(to) || Directory.Exists(to))
                 {
                     Server.Reply(context, 403, "{\"error\": \"A file or folder already exists at the destination\"}", "application/json");
@@ -164,7 +162,7 @@ namespace StandInServer
                     Directory.Move(item.FullName, to);
                 else
                     File.Move(item.FullName, to);
-                Json(context, Meta(Find(query["to_path"]), false));
+                Json(context, Meta(_store.Find(query["to_path"]), false));
             }
             else
             {
@@ -196,29 +194,12 @@ namespace StandInServer
         /// </summary>
         private void Delta(HttpListenerContext context, string cursor)
         {
-            string cursors = Path.Combine(_state, "cursors");
-            Dictionary<string, string> before = null;
-            int number;
-            if (int.TryParse(cursor, out number) && File.Exists(Path.Combine(cursors, cursor)))
-                before = File.ReadAllLines(Path.Combine(cursors, cursor)).Select(l => l.Split('\t')).ToDictionary(p => p[0], p => p[1]);
-            var now = new DirectoryInfo(_root).EnumerateFileSystemInfos("*", SearchOption.AllDirectories)
-                .ToDictionary(i => ApiPathOf(i), i => string.Format("{0}|{1}|{2}", i is DirectoryInfo, i is FileInfo ? ((FileInfo)i).Length : 0, i.LastWriteTimeUtc.Ticks));
-
-            var entries = new SortedDictionary<string, string>(StringComparer.Ordinal);
-            foreach (var item in now)
-            {
-                string old;
-                if (before == null || !before.TryGetValue(item.Key, out old) || old != item.Value)
-                    entries[item.Key] = Meta(Find(item.Key), false);
-            }
-            if (before != null)
-                foreach (string deleted in before.Keys.Where(k => !now.ContainsKey(k)))
-                    entries[deleted] = "null";
-
-            int next = Directory.GetFiles(cursors).Length + 1;
-            File.WriteAllLines(Path.Combine(cursors, next.ToString()), now.Select(p => p.Key + "\t" + p.Value));
+            Dictionary<string, string> before = _store.Load(cursor);
+            Dictionary<string, string> now = _store.State();
+            var entries = _store.Changes(before, now).Select(change => string.Format("[{0}, {1}]",
+                Server.Json(change.Key), change.Value.Item2 == null ? "null" : Meta(_store.Find(change.Key), false)));
             Json(context, string.Format("{{\"entries\": [{0}], \"reset\": {1}, \"cursor\": \"{2}\", \"has_more\": false}}",
-                string.Join(", ", entries.Select(e => string.Format("[{0}, {1}]", Server.Json(e.Key), e.Value))), before == null ? "true" : "false", next));
+                string.Join(", ", entries), before == null ? "true" : "false", _store.Save(now)));
         }
 
         private void RequestToken(HttpListenerContext context)
@@ -293,37 +274,13 @@ namespace StandInServer
             return "/" + string.Join("/", segments.Skip(first).Select(Uri.UnescapeDataString));
         }
 
-        private string ApiPathOf(FileSystemInfo item)
-        {
-            return "/" + item.FullName.Substring(Path.GetFullPath(_root).Length).Replace('\\', '/').Trim('/');
-        }
-
-        /// <summary>
-        /// The local path of an API path; ".." is refused.
-        /// </summary>
-        private string Local(string apiPath)
-        {
-            string[] parts = (apiPath ?? "/").Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Contains(".."))
-                throw new ArgumentException(apiPath);
-            return Path.GetFullPath(Path.Combine(new[] { _root }.Concat(parts).ToArray()));
-        }
-
-        private FileSystemInfo Find(string apiPath)
-        {
-            string local = Local(apiPath);
-            if (Directory.Exists(local))
-                return new DirectoryInfo(local);
-            return File.Exists(local) ? new FileInfo(local) : null;
-        }
-
         private string Meta(FileSystemInfo item, bool withContents)
         {
             bool isDir = item is DirectoryInfo;
             long bytes = isDir ? 0 : ((FileInfo)item).Length;
             string meta = string.Format("{{\"size\": \"{0} bytes\", \"rev\": \"{1:x}\", \"thumb_exists\": false, \"bytes\": {0}, \"modified\": {2}, {3}\"path\": {4}, \"is_dir\": {5}, \"icon\": \"{6}\", \"root\": \"dropbox\", \"revision\": 1",
                 bytes, item.LastWriteTimeUtc.Ticks, Server.Json(Date(item.LastWriteTimeUtc)), isDir ? "" : "\"client_mtime\": " + Server.Json(Date(item.LastWriteTimeUtc)) + ", \"mime_type\": \"application/octet-stream\", ",
-                Server.Json(ApiPathOf(item)), isDir ? "true" : "false", isDir ? "folder" : "page_white");
+                Server.Json(_store.PathOf(item)), isDir ? "true" : "false", isDir ? "folder" : "page_white");
             if (isDir && withContents)
                 meta += ", \"hash\": \"0\", \"contents\": [" + string.Join(", ", ((DirectoryInfo)item).EnumerateFileSystemInfos().Select(i => Meta(i, false))) + "]";
             return meta + "}";

@@ -60,22 +60,12 @@ namespace WDTransport.Tests
 
         private void Put(string remote, byte[] data, bool overwrite = true)
         {
-            IFile file = _session.Folder.File(remote);
-            using (var source = new MemoryStreamSource(data))
-                file.Copy(file, source, CancellationToken.None, overwrite);
+            TestFiles.Put(_session, remote, data, overwrite);
         }
 
         private byte[] Get(string remote)
         {
-            using (IStream stream = _session.Folder.File(remote).OpenRead())
-            using (var result = new MemoryStream())
-            {
-                var buffer = new byte[100000];
-                int read;
-                while ((read = stream.Read(buffer, buffer.Length)) > 0)
-                    result.Write(buffer, 0, read);
-                return result.ToArray();
-            }
+            return TestFiles.Get(_session, remote);
         }
 
         [Fact]
@@ -218,28 +208,6 @@ namespace WDTransport.Tests
             Assert.False(BlacklistFactory.IsBlacklisted(text));
             Assert.True(_session.Folder.File(thumbs).IsBlacklisted);
             Assert.False(_session.Folder.File(text).IsBlacklisted);
-        }
-
-        /// <summary>
-        /// Bytes in memory as the source of a copy.
-        /// </summary>
-        private class MemoryStreamSource : IStream
-        {
-            private readonly MemoryStream _data;
-
-            public MemoryStreamSource(byte[] data)
-            {
-                _data = new MemoryStream(data);
-            }
-
-            public ulong Size { get { return (ulong)_data.Length; } }
-            public int Read(byte[] array, int count) { return _data.Read(array, 0, count); }
-            public Task<int> ReadAsync(byte[] buffer, int count, CancellationToken cancellationToken) { return Task.FromResult(Read(buffer, count)); }
-            public int Write(byte[] array, int count, DateTime? lastModified = null) { throw new NotSupportedException(); }
-            public Task<int> WriteAsync(byte[] buffer, int count, CancellationToken cancellationToken, DateTime? lastModified = null) { throw new NotSupportedException(); }
-            public void Write(IStream source, CancellationToken cancellationToken, CopyProgressDelegate<ulong, ulong> notify = null, DateTime? lastModified = null) { throw new NotSupportedException(); }
-            public ulong Seek(ulong offset, uint origin = 0) { return (ulong)_data.Seek((long)offset, (SeekOrigin)origin); }
-            public void Dispose() { _data.Dispose(); }
         }
     }
 }

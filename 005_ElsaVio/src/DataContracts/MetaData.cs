@@ -30,8 +30,9 @@ namespace ElsaVio.DataContracts
 		public bool IsDirectory { get; set; }
 
 		/// <summary>
-		/// Has no DataMember, so it is never filled from JSON and stays false unless set in code.
+		/// True for an entry of a change list that tells of a deletion.
 		/// </summary>
+		[DataMember(Name = "isdelete")]
 		public bool IsDeleted { get; set; }
 
 		#endregion

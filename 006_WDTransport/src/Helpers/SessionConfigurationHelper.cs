@@ -25,7 +25,12 @@ namespace WDTransport.Helpers
             {
                 File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n  <appSettings />\n</configuration>\n");
             }
-            return ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);
+            Configuration configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);
+            // Mono's Save writes only the sections changed since opening and drops the others from
+            // the file, so the settings are marked changed: a Save without changes keeps them.
+            foreach (KeyValueConfigurationElement setting in configuration.AppSettings.Settings)
+                setting.Value = setting.Value;
+            return configuration;
         }
 
         public static T LoadSettings<T>(string file)

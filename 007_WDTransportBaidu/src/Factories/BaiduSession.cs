@@ -186,6 +186,11 @@ namespace WDTransportBaidu.Factories
             get { return WDTransportBaidu.Factories.BaiduBlacklist.Blacklist; }
         }
 
+        public IFolder Snapshot(bool enlistWriters = false)
+        {
+            throw new NotSupportedException();
+        }
+
         public IJournal CreateJournal()
         {
             IJournal journal = new BaiduJournal(this);
@@ -303,9 +308,8 @@ namespace WDTransportBaidu.Factories
 
             Token = (AccessToken)authorizationInformation.AccessToken;
             RefreshToken = (AccessToken)authorizationInformation.RefreshToken;
-            // Subtracting a negative day adds one day, so the stored expiry is ExpiresIn seconds
-            // plus 24 hours from now.
-            TokenExpiration = DateTime.Now + TimeSpan.FromSeconds(authorizationInformation.ExpiresIn) - TimeSpan.FromDays(-1.0);
+            // The stored expiry is a day before the token's, so the token is refreshed in time.
+            TokenExpiration = DateTime.Now + TimeSpan.FromSeconds(authorizationInformation.ExpiresIn) - TimeSpan.FromDays(1.0);
 
             CreateBaiduApiSession(authorizationInformation);
 
@@ -335,15 +339,17 @@ namespace WDTransportBaidu.Factories
         }
         public void Authorize(WDTransport.Factories.RequestCredentials<WDTransport.Factories.ISession, Action<string>, Action<SecureString>> requestCredentials)
         {
-            RefreshConfig();
-            // Network failures during the check count as invalid credentials, which sends the user
+            // The check reloads the configuration; network failures during the check count as invalid credentials, which sends the user
             // through sign-in again.
             if (!TryGetHasValidCredentials())
             {
                 bool? isComplete = GetAccessToken(null, null, null, requestCredentials);
-                // The settings below are written before the result is checked. If sign-in was
-                // cancelled, Token is null, so reading Token.Encrypted throws
-                // NullReferenceException instead of reaching the UnauthorizedAccessException.
+                // A cancelled sign-in has no tokens to write.
+                if (!isComplete.HasValue || !isComplete.Value)
+                {
+                    throw new UnauthorizedAccessException();
+                }
+
                 lock (ConfigLock)
                 {
                     SetSetting("Token", Token.Encrypted);
@@ -362,11 +368,6 @@ namespace WDTransportBaidu.Factories
                     }
 
                     this.SessionConfiguration.Save();
-                }
-
-                if (!isComplete.HasValue || !isComplete.Value)
-                {
-                    throw new UnauthorizedAccessException();
                 }
             }
         }
@@ -486,10 +487,12 @@ namespace WDTransportBaidu.Factories
                 {
                     this.SessionConfiguration = WDTransport.Helpers.SessionConfigurationHelper.CreateOrOpenSessionConfiguration(this.ConfigPath, this);
                     this.AppSettings = new BaiduAppSettings(this.SessionConfiguration.AppSettings.Settings);
+                    ElsaVio.BaiduRestCaller.ServiceRoot = this.AppSettings.ServiceRoot;
                     if (!string.IsNullOrEmpty(this.AppSettings.Token))
                     {
                         Token = new AccessToken(this.AppSettings.Token);
                         RefreshToken = new AccessToken(this.AppSettings.RefreshToken);
+                        TokenExpiration = this.AppSettings.TokenExpiration;
                         var authorizationInformation = new ElsaVio.DataContracts.AuthorizationInformation();
                         authorizationInformation.AccessToken = Token.Unencrypted;
                         authorizationInformation.RefreshToken = RefreshToken.Unencrypted;

@@ -95,6 +95,19 @@ namespace WDTransportBaidu.Functions
         /// <summary>
         /// The number of requests that are allowed per minute.
         /// </summary>
+        /// <summary>
+        /// What goes before the service host names (BaiduRestCaller.ServiceRoot); "https://" when
+        /// the setting is missing.
+        /// </summary>
+        public string ServiceRoot
+        {
+            get
+            {
+                string serviceRoot = GetStringValue("BaiduServiceRoot");
+                return serviceRoot.Length == 0 ? "https://" : serviceRoot;
+            }
+        }
+
         public int RequestsPerMinute
         {
             get

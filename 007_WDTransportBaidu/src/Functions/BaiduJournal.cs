@@ -57,39 +57,45 @@ namespace WDTransportBaidu.Functions
         public void NotifyChanges(ChangeNotificationHandler callback, CancellationToken cancellationToken)
         {
             ElsaVio.File baiduFile = new ElsaVio.File(BaiduApiSession);
-            ElsaVio.DataContracts.DiffInformation differences = baiduFile.GetDifferences(Cursor);
-
-            foreach (ElsaVio.DataContracts.MetaData metaData in differences.Entries)
+            ElsaVio.DataContracts.DiffInformation differences;
+            // Page after page, each from the cursor of the one before, while the service has more.
+            do
             {
-                // The leading "/" of the API path is dropped to make the path relative to the root
-                // folder.
-                string relativePath = metaData.Path.Remove(0, "/".Length);
+                differences = baiduFile.GetDifferences(Cursor);
 
-                IItem item;
-                if (metaData.IsDirectory)
+                foreach (ElsaVio.DataContracts.MetaData metaData in differences.Entries)
                 {
-                    item = Session.Folder.Folder(relativePath);
-                }
-                else
-                {
-                    item = Session.Folder.File(relativePath);
+                    // The leading "/" of the API path is dropped to make the path relative to the root
+                    // folder.
+                    string relativePath = metaData.Path.Remove(0, "/".Length);
+
+                    IItem item;
+                    if (metaData.IsDirectory)
+                    {
+                        item = Session.Folder.Folder(relativePath);
+                    }
+                    else
+                    {
+                        item = Session.Folder.File(relativePath);
+                    }
+
+                    // The API times are Unix seconds; for example, a value of 86400 becomes 1970-01-02
+                    // UTC.
+                    DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
+                    item.CreationTimeUTC = epoch.AddSeconds(metaData.CreationTime);
+                    item.LastWriteTimeUTC = epoch.AddSeconds(metaData.ModifiedTime);
+
+                    // Every change that is not a deletion is reported as a basic info change, with no
+                    // separate create or rename.
+                    ChangeReasons reason = metaData.IsDeleted ? ChangeReasons.FileDelete : ChangeReasons.BasicInfoChange;
+                    callback(item, reason);
                 }
 
-                // The API times are Unix seconds; for example, a value of 86400 becomes 1970-01-02
-                // UTC.
-                DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
-                item.CreationTimeUTC = epoch.AddSeconds(metaData.CreationTime);
-                item.LastWriteTimeUTC = epoch.AddSeconds(metaData.ModifiedTime);
-
-                // Every change that is not a deletion is reported as a basic info change, with no
-                // separate create or rename.
-                ChangeReasons reason = metaData.IsDeleted ? ChangeReasons.FileDelete : ChangeReasons.BasicInfoChange;
-                callback(item, reason);
+                // The cursor moves forward only after every entry of the page has been passed to the callback; an
+                // exception partway through leaves it unchanged.
+                Cursor = differences.Cursor;
             }
-
-            // The cursor moves forward only after every entry has been passed to the callback; an
-            // exception partway through leaves it unchanged.
-            Cursor = differences.Cursor;
+            while (differences.HasMore);
         }
 
         public Task NotifyChangesAsync(ChangeNotificationHandler callback, CancellationToken cancellationToken)
