@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
+using WDTransport;
 using WDTransport.Extensions;
 using WDTransport.Factories;
 using WDTransport.Functions;
@@ -11,13 +13,28 @@ using WDTransport.Functions;
 namespace TransportExample
 {
     /// <summary>
-    /// TransportExample &lt;path&gt; &lt;configDir&gt; &lt;command&gt; [args]: opens the session for
-    /// path through the plugins in Plugins/ and runs one command on it.
+    /// TransportExample &lt;path&gt; &lt;configDir&gt; &lt;command&gt; [args] [options]: opens the session
+    /// for path through the plugins in Plugins/ and runs one command on it. Options: --url U (the
+    /// device or share URL of the session), --user U and --password P (the sign-in of a device or
+    /// share), --overwrite.
     /// </summary>
     public static class Program
     {
-        public static int Main(string[] args)
+        private static readonly Dictionary<string, string> Options = new Dictionary<string, string>();
+
+        public static int Main(string[] arguments)
         {
+            var positional = new List<string>();
+            for (int i = 0; i < arguments.Length; i++)
+            {
+                if (arguments[i] == "--overwrite")
+                    Options[arguments[i]] = "";
+                else if (arguments[i].StartsWith("--") && i + 1 < arguments.Length)
+                    Options[arguments[i]] = arguments[++i];
+                else
+                    positional.Add(arguments[i]);
+            }
+            string[] args = positional.ToArray();
             if (args.Length < 3)
             {
                 Console.Error.WriteLine("usage: TransportExample <path> <configDir> <command> [args]");
@@ -31,6 +48,8 @@ namespace TransportExample
                     Console.Error.WriteLine("no session");
                     return 1;
                 }
+                if (Options.ContainsKey("--url"))
+                    ((ISessionMyCloud)session).Url = new Uri(Options["--url"]);
                 return Run(session, args);
             }
             catch (Exception e)
@@ -44,9 +63,13 @@ namespace TransportExample
         {
             var auth = session as ISessionAuthentication;
             string command = args[2];
-            // A caller signs in before it uses a session that needs it.
-            if (auth != null && command != "auth" && command != "check" && command != "login")
+            // A caller signs in before it uses a session that needs it, with the sign-in it was given.
+            if (auth != null && command != "auth" && command != "check")
+            {
+                if (Options.ContainsKey("--user"))
+                    auth.Authorize(RequestCredentials);
                 auth.Login();
+            }
             switch (command)
             {
                 case "auth":
@@ -57,7 +80,6 @@ namespace TransportExample
                     Console.WriteLine(auth.HasValidCredentials);
                     return 0;
                 case "login":
-                    auth.Login();
                     Console.WriteLine("logged in: " + session.Folder.TransportPath);
                     return 0;
                 case "info":
@@ -67,7 +89,8 @@ namespace TransportExample
                 case "ls":
                     IFolder folder = args.Length > 3 ? session.Folder.Folder(args[3]) : session.Folder;
                     foreach (IItem item in folder.Items())
-                        Console.WriteLine("{0} {1} {2} {3:u}", item is IFolder ? "d" : "-", item.Size, item.Name, item.LastWriteTimeUTC);
+                        Console.WriteLine("{0} {1} {2} [{3}] created {4:u} written {5:u}", item is IFolder ? "d" : "-", item.Size, item.Name.TrimEnd('/', '\\'),
+                            item.Attributes, item.CreationTimeUTC, item.LastWriteTimeUTC);
                     return 0;
                 case "mkdir":
                     session.Folder.Folder(args[3]).CreateFullPath();
@@ -76,8 +99,11 @@ namespace TransportExample
                 case "put":
                     IFile target = session.Folder.File(args[4]);
                     using (var source = new LocalStream(args[3]))
-                        target.Copy(target, source, CancellationToken.None, true,
+                        target.Copy(new LocalFile(args[3]), source, CancellationToken.None, true,
                             (item, copied, total) => Console.WriteLine("{0} of {1}", copied, total));
+                    // The copy keeps the times of the original.
+                    target.CreationTimeUTC = File.GetCreationTimeUtc(args[3]);
+                    target.LastWriteTimeUTC = File.GetLastWriteTimeUtc(args[3]);
                     Console.WriteLine("put " + args[4]);
                     return 0;
                 case "get":
@@ -92,7 +118,8 @@ namespace TransportExample
                     }
                     return 0;
                 case "mv":
-                    Item(session, args[3]).Move(args[4], args.Contains("--overwrite"));
+                    // A move is given the whole transport path of its target.
+                    Item(session, args[3]).Move(session.PathHelper.Combine(session.Folder.TransportPath, args[4], '\\'), Options.ContainsKey("--overwrite"));
                     Console.WriteLine("moved " + args[3] + " to " + args[4]);
                     return 0;
                 case "rm":
@@ -127,11 +154,18 @@ namespace TransportExample
         }
 
         /// <summary>
-        /// Shows the sign-in URL the session put into Tag and reads one line: an empty line
-        /// confirms, any other text (a code the page showed) goes back into Tag.
+        /// Gives the user and password of the options; else shows the sign-in URL the session put
+        /// into Tag and reads one line: an empty line confirms, any other text (a code the page
+        /// showed) goes back into Tag.
         /// </summary>
         private static bool RequestCredentials(ISession session, Action<string> setUser, Action<SecureString> setSecret)
         {
+            if (Options.ContainsKey("--user") && setUser != null)
+            {
+                setUser(Options["--user"]);
+                setSecret((Options.ContainsKey("--password") ? Options["--password"] : "").ConvertToSecureString());
+                return true;
+            }
             if (session.Tag != null)
                 Console.WriteLine("open " + session.Tag + " and press Enter (or type the code it shows)");
             string line = Console.ReadLine();
@@ -143,9 +177,34 @@ namespace TransportExample
         }
 
         /// <summary>
+        /// A local file, as the item a put copies from.
+        /// </summary>
+        public class LocalFile : BaseItem
+        {
+            private readonly FileInfo _file;
+
+            public LocalFile(string path)
+            {
+                _file = new FileInfo(path);
+                Name = TransportName = _file.Name;
+                FullName = TransportPath = _file.FullName;
+            }
+
+            public override IPath PathHelper { get { return null; } }
+            public override bool Exists { get { return _file.Exists; } set { } }
+            public override ulong Size { get { return (ulong)_file.Length; } set { throw new NotSupportedException(); } }
+            public override ItemAttributes Attributes { get { return ItemAttributes.Archive; } set { throw new NotSupportedException(); } }
+            public override DateTime CreationTimeUTC { get { return _file.CreationTimeUtc; } set { throw new NotSupportedException(); } }
+            public override DateTime LastAccessTimeUTC { get { return _file.LastAccessTimeUtc; } set { throw new NotSupportedException(); } }
+            public override DateTime LastWriteTimeUTC { get { return _file.LastWriteTimeUtc; } set { throw new NotSupportedException(); } }
+            public override void Delete() { throw new NotSupportedException(); }
+            public override void Move(string path, bool overwrite, DateTime? modifiedTimeUTC = null) { throw new NotSupportedException(); }
+        }
+
+        /// <summary>
         /// A local file read as the source of a put.
         /// </summary>
-        private class LocalStream : IStream
+        public class LocalStream : IStream
         {
             private readonly FileStream _file;
 

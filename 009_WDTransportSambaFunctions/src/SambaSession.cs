@@ -166,6 +166,8 @@ namespace WDTransportSamba.Functions
                 // Url must be non-null; its host becomes the UNC prefix that later absolute paths
                 // are built from.
                 PathHelper.AbsoluteRootPath = String.Format(@"\\?\UNC\{0}\", _url.Host);
+                // The root folder's FullName is built from that prefix, so it is built again.
+                Folder = new SambaFolder(BasePath, this);
             }
         }
 

@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 using WDTransport.Factories;
 using WDTransport.Functions;
 
@@ -12,11 +10,17 @@ namespace WDTransport.Tests
     /// </summary>
     public static class TestFiles
     {
+        /// <summary>
+        /// Copies data into the remote file from a local file, as the example's put does.
+        /// </summary>
         public static void Put(ISession session, string remote, byte[] data, bool overwrite = true)
         {
+            string local = Path.GetTempFileName();
+            File.WriteAllBytes(local, data);
             IFile file = session.Folder.File(remote);
-            using (var source = new MemorySource(data))
-                file.Copy(file, source, CancellationToken.None, overwrite);
+            using (var source = new TransportExample.Program.LocalStream(local))
+                file.Copy(new TransportExample.Program.LocalFile(local), source, CancellationToken.None, overwrite);
+            File.Delete(local);
         }
 
         public static byte[] Get(ISession session, string remote)
@@ -30,28 +34,6 @@ namespace WDTransport.Tests
                     result.Write(buffer, 0, read);
                 return result.ToArray();
             }
-        }
-
-        /// <summary>
-        /// Bytes in memory as the source of a copy.
-        /// </summary>
-        private class MemorySource : IStream
-        {
-            private readonly MemoryStream _data;
-
-            public MemorySource(byte[] data)
-            {
-                _data = new MemoryStream(data);
-            }
-
-            public ulong Size { get { return (ulong)_data.Length; } }
-            public int Read(byte[] array, int count) { return _data.Read(array, 0, count); }
-            public Task<int> ReadAsync(byte[] buffer, int count, CancellationToken cancellationToken) { return Task.FromResult(Read(buffer, count)); }
-            public int Write(byte[] array, int count, DateTime? lastModified = null) { throw new NotSupportedException(); }
-            public Task<int> WriteAsync(byte[] buffer, int count, CancellationToken cancellationToken, DateTime? lastModified = null) { throw new NotSupportedException(); }
-            public void Write(IStream source, CancellationToken cancellationToken, CopyProgressDelegate<ulong, ulong> notify = null, DateTime? lastModified = null) { throw new NotSupportedException(); }
-            public ulong Seek(ulong offset, uint origin = 0) { return (ulong)_data.Seek((long)offset, (SeekOrigin)origin); }
-            public void Dispose() { _data.Dispose(); }
         }
     }
 }

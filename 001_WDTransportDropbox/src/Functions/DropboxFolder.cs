@@ -220,8 +220,7 @@ namespace WDTransportDropbox.Functions
 
         public override void Move(string path, bool overwrite, DateTime? modifiedTimeUTC = null)
         {
-            // The path is passed unconverted, unlike DropboxFile.Move, which converts it first.
-            DropboxAPI.Move(Session, FullName, path, overwrite, modifiedTimeUTC);
+            DropboxAPI.Move(Session, FullName, DropboxAPI.ConvertPath(Session.BasePath, path), overwrite, modifiedTimeUTC);
         }
 
         public IItems<IItem> Items(FilterBy by = FilterBy.Files | FilterBy.Folders, string find = "*")

@@ -16,7 +16,27 @@ namespace WDTransport.Functions
         public virtual string TransportName { get; protected set; }
         public virtual ISession Session { get; protected set; }
         public virtual IFolder Root { get; protected set; }
-        public IFolder Parent { get; protected set; }
+
+        private IFolder _parent;
+
+        /// <summary>
+        /// The folder the item is in; an item made without it finds it from its transport path
+        /// (a root has none).
+        /// </summary>
+        public IFolder Parent
+        {
+            get
+            {
+                if (_parent == null && Session != null)
+                {
+                    string parent = PathHelper.GetParentDirectory(TransportPath);
+                    if (parent != null && PathHelper.IsRooted(parent))
+                        _parent = Session.Folder.Folder(parent);
+                }
+                return _parent;
+            }
+            protected set { _parent = value; }
+        }
 
         public abstract IPath PathHelper { get; }
         public abstract bool Exists { get; set; }
