@@ -35,9 +35,11 @@ namespace TransportExample
                     positional.Add(arguments[i]);
             }
             string[] args = positional.ToArray();
+            if (args.Length > 0 && args[0] == "analytics")
+                return Analytics.Run(args);
             if (args.Length < 3)
             {
-                Console.Error.WriteLine("usage: TransportExample <path> <configDir> <command> [args]");
+                Console.Error.WriteLine("usage: TransportExample <path> <configDir> <command> [args] | analytics <name> <tid> <an> <av>");
                 return 2;
             }
             try

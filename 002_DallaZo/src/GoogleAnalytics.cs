@@ -15,8 +15,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Configuration;
 using System.Net.Security;
 using System.Timers;
-using DalreZo;
-using TelroRel;
+using WDLog;
+using WDUtilities;
 
 namespace DallaZo {
   public class GoogleAnalytics
@@ -38,7 +38,7 @@ namespace DallaZo {
       }
     }
 
-    protected static string GoogleAnalyticsURL = "http://www.google-analytics.com/";
+    protected static string GoogleAnalyticsURL = ConfigurationManager.AppSettings["GoogleAnalyticsURL"] ?? "http://www.google-analytics.com/";
     protected static string UserAgent = "Mozilla/5.0 (Windows NT 6.1; Trident/7.0; BOIE9;ENUS; rv:11.0) like Gecko";
 
     public static string AIP = "1";

@@ -1,4 +1,4 @@
-// Stand-in for the web services the back end calls (Dropbox, Baidu), which cannot be reached from here.
+// Stand-in for the web services the back end calls (Dropbox, Baidu, analytics), which cannot be reached from here.
 // One HttpListener on 127.0.0.1 serves every service from files in a data folder; each service is
 // one class that answers the requests it recognises.
 using System;
@@ -27,7 +27,8 @@ namespace StandInServer
         public Server(int port, string dataFolder)
         {
             Directory.CreateDirectory(dataFolder);
-            _services = new List<IService> { new Dropbox(Path.Combine(dataFolder, "dropbox")), new Baidu(Path.Combine(dataFolder, "baidu")) };
+            _services = new List<IService> { new Dropbox(Path.Combine(dataFolder, "dropbox")), new Baidu(Path.Combine(dataFolder, "baidu")),
+                new Analytics(Path.Combine(dataFolder, "analytics")) };
             Url = string.Format("http://127.0.0.1:{0}/", port);
             _listener.Prefixes.Add(Url);
             _listener.Start();
