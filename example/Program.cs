@@ -15,8 +15,8 @@ namespace TransportExample
     /// <summary>
     /// TransportExample &lt;path&gt; &lt;configDir&gt; &lt;command&gt; [args] [options]: opens the session
     /// for path through the plugins in Plugins/ and runs one command on it. Options: --url U (the
-    /// device or share URL of the session), --user U and --password P (the sign-in of a device or
-    /// share), --overwrite.
+    /// device or share URL of the session), --lan U and --lansecure U (a device's LAN URLs),
+    /// --user U and --password P (the sign-in of a device or share), --overwrite.
     /// </summary>
     public static class Program
     {
@@ -52,6 +52,10 @@ namespace TransportExample
                 }
                 if (Options.ContainsKey("--url"))
                     ((ISessionMyCloud)session).Url = new Uri(Options["--url"]);
+                // A device's LAN URLs (the lan and lanSecure of its session).
+                foreach (string option in new[] { "--lan", "--lansecure" })
+                    if (Options.ContainsKey(option))
+                        session.GetType().GetProperty(option == "--lan" ? "lan" : "lanSecure").SetValue(session, new Uri(Options[option]));
                 return Run(session, args);
             }
             catch (Exception e)
@@ -66,7 +70,7 @@ namespace TransportExample
             var auth = session as ISessionAuthentication;
             string command = args[2];
             // A caller signs in before it uses a session that needs it, with the sign-in it was given.
-            if (auth != null && command != "auth" && command != "check")
+            if (auth != null && command != "auth" && command != "check" && command != "logout")
             {
                 if (Options.ContainsKey("--user"))
                     auth.Authorize(RequestCredentials);
@@ -82,7 +86,11 @@ namespace TransportExample
                     Console.WriteLine(auth.HasValidCredentials);
                     return 0;
                 case "login":
-                    Console.WriteLine("logged in: " + session.Folder.TransportPath);
+                    Console.WriteLine("logged in: " + session.Folder.TransportPath + (session is ISessionMyCloud ? " at " + ((ISessionMyCloud)session).Url : ""));
+                    return 0;
+                case "logout":
+                    auth.Logout();
+                    Console.WriteLine("logged out");
                     return 0;
                 case "info":
                     IStorageInfo info = session.StorageInfo;

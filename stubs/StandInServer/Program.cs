@@ -1,4 +1,4 @@
-// Stand-in for the web services the back end calls (Dropbox, Baidu, analytics), which cannot be reached from here.
+// Stand-in for the web services the back end calls (Dropbox, Baidu, analytics, a storage device), which cannot be reached from here.
 // One HttpListener on 127.0.0.1 serves every service from files in a data folder; each service is
 // one class that answers the requests it recognises.
 using System;
@@ -28,9 +28,10 @@ namespace StandInServer
         {
             Directory.CreateDirectory(dataFolder);
             _services = new List<IService> { new Dropbox(Path.Combine(dataFolder, "dropbox")), new Baidu(Path.Combine(dataFolder, "baidu")),
-                new Analytics(Path.Combine(dataFolder, "analytics")) };
+                new Analytics(Path.Combine(dataFolder, "analytics")), new Device(dataFolder) };
             Url = string.Format("http://127.0.0.1:{0}/", port);
             _listener.Prefixes.Add(Url);
+            _listener.Prefixes.Add(string.Format("http://localhost:{0}/", port));
             _listener.Start();
             new Thread(Listen) { IsBackground = true }.Start();
         }

@@ -18,12 +18,7 @@ namespace WDTransport.Tests
     {
         public SambaShares()
         {
-            Root = Environment.GetEnvironmentVariable("WIN32_STANDIN_ROOT");
-            if (Root == null)
-            {
-                Root = Path.Combine(Path.GetTempPath(), "win32-standin", Guid.NewGuid().ToString("N"));
-                Environment.SetEnvironmentVariable("WIN32_STANDIN_ROOT", Root);
-            }
+            Root = StandIn.Win32Root;
             Share = NewShare();
         }
 

@@ -18,6 +18,22 @@ namespace WDTransport.Tests
 
         public static string DataFolder { get; private set; }
 
+        private static readonly Lazy<string> Win32 = new Lazy<string>(() =>
+        {
+            string root = Path.Combine(Path.GetTempPath(), "win32-standin", Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("WIN32_STANDIN_ROOT", root);
+            return root;
+        });
+
+        /// <summary>
+        /// The folder of the shares that the Windows API stand-in and the device stand-in serve
+        /// (WIN32_STANDIN_ROOT), made once for the run.
+        /// </summary>
+        public static string Win32Root
+        {
+            get { return Win32.Value; }
+        }
+
         public static string Url
         {
             get { return Instance.Value.Url; }

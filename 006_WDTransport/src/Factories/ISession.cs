@@ -7,7 +7,7 @@ namespace WDTransport.Factories
     /// <summary>
     /// A connection to one storage, opened for a path by the plugin that claims it.
     /// </summary>
-    public interface ISession
+    public interface ISession : IDisposable
     {
         string FriendlyName { get; }
         string Identifier { get; set; }

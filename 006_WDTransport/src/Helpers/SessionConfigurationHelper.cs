@@ -48,6 +48,7 @@ namespace WDTransport.Helpers
         {
             if (string.IsNullOrEmpty(file))
                 return;
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
             using (var stream = File.Create(file))
             {
                 new XmlSerializer(typeof(T)).Serialize(stream, settings);

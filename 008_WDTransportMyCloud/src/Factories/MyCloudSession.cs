@@ -341,13 +341,13 @@ namespace WDTransportMyCloud.Factories
                         switch (value.HostNameType)
                         {
                             case UriHostNameType.Dns:
-                                wanSecure = new Uri(value.AbsolutePath.Replace("http:", "https:"));
-                                wan = new Uri(value.AbsolutePath.Replace("https:", "http:"));
+                                wanSecure = new Uri(value.AbsoluteUri.Replace("http:", "https:"));
+                                wan = new Uri(value.AbsoluteUri.Replace("https:", "http:"));
                                 break;
 
                             default:
-                                lanSecure = new Uri(value.AbsolutePath.Replace("http:", "https:"));
-                                lan = new Uri(value.AbsolutePath.Replace("https:", "http:"));
+                                lanSecure = new Uri(value.AbsoluteUri.Replace("http:", "https:"));
+                                lan = new Uri(value.AbsoluteUri.Replace("https:", "http:"));
                                 break;
                         }
                     }

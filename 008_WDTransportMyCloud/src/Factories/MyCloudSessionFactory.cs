@@ -7,7 +7,6 @@ using WDTransport;
 using WDTransport.Factories;
 using WDTransport.Functions;
 using WDTransport.Helpers;
-using WDTransport.Structures;
 namespace WDTransportMyCloud.Factories
 {
     /// <summary>

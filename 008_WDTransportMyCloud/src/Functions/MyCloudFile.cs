@@ -1,14 +1,11 @@
-using MyCloudModel;
 using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using WDTransport;
 using WDTransport.Factories;
-using WDTransport.Framework;
 using WDTransport.Functions;
 using WDTransport.Helpers;
-using WDTransport.Structures;
 using WDTransportMyCloud.Factories;
 
 namespace WDTransportMyCloud.Functions

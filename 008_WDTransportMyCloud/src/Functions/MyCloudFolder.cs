@@ -1,4 +1,3 @@
-using MyCloudModel;
 using System;
 using System.IO;
 using System.Linq;
@@ -6,9 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using WDTransport;
 using WDTransport.Factories;
-using WDTransport.Framework;
 using WDTransport.Functions;
-using WDTransport.Structures;
 using WDTransportMyCloud.Factories;
 
 namespace WDTransportMyCloud.Functions

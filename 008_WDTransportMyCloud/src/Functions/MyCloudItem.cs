@@ -1,9 +1,7 @@
-using MyCloudModel;
 using System;
 using WDTransport.Factories;
 using WDTransport.Functions;
 using WDTransport.Helpers;
-using WDTransport.Structures;
 using WDTransportMyCloud.Factories;
 using WDTransportMyCloud.Functions;
 
