@@ -16,7 +16,8 @@ namespace TransportExample
     /// TransportExample &lt;path&gt; &lt;configDir&gt; &lt;command&gt; [args] [options]: opens the session
     /// for path through the plugins in Plugins/ and runs one command on it. Options: --url U (the
     /// device or share URL of the session), --lan U and --lansecure U (a device's LAN URLs),
-    /// --user U and --password P (the sign-in of a device or share), --overwrite.
+    /// --user U and --password P (the sign-in of a device or share), --shareuser U and
+    /// --sharepassword P (the user of a device's shares), --overwrite.
     /// </summary>
     public static class Program
     {
@@ -52,6 +53,10 @@ namespace TransportExample
                 }
                 if (Options.ContainsKey("--url"))
                     ((ISessionMyCloud)session).Url = new Uri(Options["--url"]);
+                // The user of a device's shares (its session's "User" credentials).
+                if (Options.ContainsKey("--shareuser"))
+                    session.GetType().GetMethod("SetCredentials").Invoke(session, new object[] { "User",
+                        Tuple.Create(Options["--shareuser"], Options.ContainsKey("--sharepassword") ? Options["--sharepassword"] : "") });
                 // A device's LAN URLs (the lan and lanSecure of its session).
                 foreach (string option in new[] { "--lan", "--lansecure" })
                     if (Options.ContainsKey(option))

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using WDTransport.Extensions;
 using WDTransport.Factories;
+using WDTransport.Functions;
 using Xunit;
 
 namespace WDTransport.Tests
@@ -98,6 +99,134 @@ namespace WDTransport.Tests
         {
             Assert.Throws<OfflineException>(() => _device.Open(StandIn.NewConfigFolder(), "wrong").Login());
             Assert.Throws<OfflineException>(() => _device.Open(StandIn.NewConfigFolder(), "code123", new Uri("http://localhost:1/")).Login());
+        }
+
+        /// <summary>
+        /// A signed-in session whose files go through the Orion channel (by host name) or the Samba
+        /// channel (by IP address, as the share's user).
+        /// </summary>
+        private ISession Login(bool byName)
+        {
+            ISessionMyCloud session = _device.Open(StandIn.NewConfigFolder(), lan: byName ? _device.Lan : new Uri(StandIn.Url));
+            session.GetType().GetMethod("SetCredentials").Invoke(session, new object[] { "User", Tuple.Create("alice", "secret") });
+            session.Login();
+            Assert.Equal(byName, Channel(session, "SambaSession") == null);
+            return session;
+        }
+
+        private static string Share(bool byName)
+        {
+            return Path.Combine(StandIn.Win32Root, byName ? "localhost" : "127.0.0.1", "Public");
+        }
+
+        private static string Rooted(ISession session, string path)
+        {
+            return session.PathHelper.Combine(session.Folder.TransportPath, path, '\\');
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void MkdirAndLsOfAFolder(bool byName)
+        {
+            ISession session = Login(byName);
+            session.Folder.Folder(@"ls\b\c").CreateFullPath();
+            TestFiles.Put(session, @"ls\b\f.txt", new byte[] { 1, 2, 3 });
+            Assert.True(Directory.Exists(Path.Combine(Share(byName), "ls", "b", "c")));
+            var items = session.Folder.Folder(@"ls\b").Items().Cast<IItem>().ToList();
+            Assert.Equal(new[] { "c", "f.txt" }, items.Select(i => i.Name).OrderBy(n => n));
+            Assert.Equal(3UL, items.OfType<IFile>().Single().Size);
+            Assert.All(items, i => Assert.StartsWith(MyCloudDevice.Path, i.TransportPath));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void PutAndGetKeepTheBytes(bool byName)
+        {
+            ISession session = Login(byName);
+            session.Folder.Folder("put").CreateFullPath();
+            var data = new byte[5 * 1024 * 1024 + 3];
+            new Random(9).NextBytes(data);
+            TestFiles.Put(session, @"put\big.bin", data);
+            Assert.Equal(data, TestFiles.Get(session, @"put\big.bin"));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(Share(byName), "put", "big.bin")));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void MvMovesAndOverwritesOnlyWhenAsked(bool byName)
+        {
+            ISession session = Login(byName);
+            session.Folder.Folder("mv").CreateFullPath();
+            TestFiles.Put(session, @"mv\a.txt", new byte[] { 1 });
+            TestFiles.Put(session, @"mv\b.txt", new byte[] { 2 });
+            session.Folder.File(@"mv\a.txt").Move(Rooted(session, @"mv\c.txt"), false);
+            Assert.Throws<System.Runtime.InteropServices.COMException>(() => session.Folder.File(@"mv\c.txt").Move(Rooted(session, @"mv\b.txt"), false));
+            session.Folder.File(@"mv\c.txt").Move(Rooted(session, @"mv\b.txt"), true);
+            Assert.Equal(new byte[] { 1 }, TestFiles.Get(session, @"mv\b.txt"));
+            Assert.Equal(new[] { "b.txt" }, Directory.GetFiles(Path.Combine(Share(byName), "mv")).Select(Path.GetFileName));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void RmDeletesAFileAndAFolderWithItsContents(bool byName)
+        {
+            ISession session = Login(byName);
+            session.Folder.Folder(@"rm\x").CreateFullPath();
+            TestFiles.Put(session, @"rm\x\f.txt", new byte[] { 1 });
+            TestFiles.Put(session, @"rm\g.txt", new byte[] { 1 });
+            session.Folder.File(@"rm\g.txt").Delete();
+            session.Folder.Folder(@"rm\x").Delete();
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Share(byName), "rm")));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void InfoComesFromTheChannel(bool byName)
+        {
+            IStorageInfo info = Login(byName).StorageInfo;
+            Assert.True(info.TotalCapacity > 0 && info.FreeCapacity <= info.TotalCapacity);
+            Assert.StartsWith(byName ? "orion:" : "samba:", info.FolderName);
+        }
+
+        [Fact]
+        public void ChangesReportCreatedChangedAndDeletedItemsAsMyCloudItems()
+        {
+            ISession session = Login(true);
+            session.Folder.Folder("changes").CreateFullPath();
+            TestFiles.Put(session, @"changes\old.txt", new byte[] { 1 });
+            TestFiles.Put(session, @"changes\gone.txt", new byte[] { 1 });
+            IJournal journal = session.CreateJournal();
+            journal.NotifyChanges((item, reason) => { }, System.Threading.CancellationToken.None);
+            string cursor = journal.Cursor;
+
+            System.Threading.Thread.Sleep(1000);
+            TestFiles.Put(session, @"changes\old.txt", new byte[] { 1, 2 });
+            TestFiles.Put(session, @"changes\new.txt", new byte[] { 3 });
+            session.Folder.File(@"changes\gone.txt").Delete();
+
+            var seen = new System.Collections.Generic.List<string>();
+            journal = session.CreateJournal();
+            journal.Cursor = cursor;
+            journal.NotifyChanges((item, reason) => seen.Add(reason + " " + item.TransportPath.Substring(MyCloudDevice.Path.Length)), System.Threading.CancellationToken.None);
+            Assert.Contains(@"FileCreate changes\new.txt", seen);
+            Assert.Contains(@"DataOverwrite changes\old.txt", seen);
+            Assert.Contains(@"FileDelete changes\gone.txt", seen);
+            Assert.NotEqual(cursor, journal.Cursor);
+        }
+
+        [Fact]
+        public void BlacklistedIsAnsweredByTheOrionChannel()
+        {
+            File.WriteAllText(Path.Combine(StandIn.Win32Root, "127.0.0.1", "blacklist.xml"),
+                "<Blacklist><Rule Pattern=\"[\\\\/]Thumbs\\.db$\" /></Blacklist>");
+            ISession session = Login(false);
+            Assert.True(session.Folder.File(@"a\Thumbs.db").IsBlacklisted);
+            Assert.False(session.Folder.File(@"a\notes.txt").IsBlacklisted);
         }
     }
 }
