@@ -132,8 +132,8 @@ namespace WDAppManager
             {
                 Command = QuitCommand
             });
-            // Change is raised for Menu here because the list instance never changes, only its
-            // contents.
+            // Change is raised for Menu here because its contents changed; Menu gives a new copy,
+            // so the view takes them.
             NotifyPropertyChanged(() => Menu);
         }
 
@@ -142,7 +142,7 @@ namespace WDAppManager
         {
             get
             {
-                return _menu;
+                return _menu.ToArray();
             }
         }
         public int NotificationCount

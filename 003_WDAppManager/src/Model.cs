@@ -121,6 +121,11 @@ namespace WDAppManager
             { }
         }
 
+        /// <summary>
+        /// The named event another instance sets to have this one do its default action.
+        /// </summary>
+        internal const string RelaunchEventName = "WDAppManager-RELAUNCH-EVENT-B5B6B585-FFCF-4E78-8083-5C53B7A461EF";
+
         internal EventWaitHandle RelaunchWDAppManager;
         internal EventWaitHandle ExitEvent;
         private Model()
@@ -134,7 +139,7 @@ namespace WDAppManager
             // Auto-reset means each Set wakes one waiter.
             ExitEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "WDAppManager-EXIT-EVENT-BE44F380-7CD0-403A-9CFD-967D30F366C1");
             ExitEvent.Reset();
-            RelaunchWDAppManager = new EventWaitHandle(false, EventResetMode.AutoReset, "WDAppManager-RELAUNCH-EVENT-B5B6B585-FFCF-4E78-8083-5C53B7A461EF");
+            RelaunchWDAppManager = new EventWaitHandle(false, EventResetMode.AutoReset, RelaunchEventName);
         }
 
         [ImportMany(typeof(WDAppPlugin.IAppPlugin), AllowRecomposition = false)]
