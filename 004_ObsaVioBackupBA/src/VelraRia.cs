@@ -8,10 +8,8 @@ namespace ObsaVio.BackupBA
     using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
     using MVVM;
     using WDLocale;
-    using ObsaVio.BackupBA.Commands;
     using ObsaVio.BackupBA.Models;
     using ObsaVio.BackupBA.ViewModels;
-    using ObsaVio.IO;
 
     public class VelraRia : BootstrapperApplication
     {

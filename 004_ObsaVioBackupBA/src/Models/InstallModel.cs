@@ -497,7 +497,7 @@ namespace ObsaVio.BackupBA.Models
         {
             try
             {
-                String AppManName = "WDAppManger";
+                String AppManName = "WDAppManager";
 
                 Process[] isAppmanProcess = Process.GetProcessesByName(AppManName);
                 ProcessStartInfo appMgrStartInfo = null;
@@ -518,7 +518,7 @@ namespace ObsaVio.BackupBA.Models
                         appMgrStartInfo.UseShellExecute = true;
                         appMgrStartInfo.WorkingDirectory = programfilesdir;
                         // Waits five seconds before launching; the process is started only when
-                        // none named WDAppManger is running and the file exists.
+                        // none named WDAppManager is running and the file exists.
                         Thread.Sleep(5000);
                         Process appManProcess_Proces = Process.Start(appMgrStartInfo);
                     }

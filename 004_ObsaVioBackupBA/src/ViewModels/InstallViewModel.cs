@@ -17,7 +17,6 @@ using MVVM;
 using WDLocale;
 using WDUtilities;
 using ObsaVio.BackupBA.Models;
-using ObsaVio.BackupConfig.Platform;
 using ObsaVio.BackupConfig.ViewModels;
 
 namespace ObsaVio.BackupBA.ViewModels
