@@ -56,9 +56,9 @@ namespace StandInServer
                 else if (!TokenValid(query["access_token"]))
                     Error(context, 401, 110, "Access token invalid or no longer valid");
                 else if (path.EndsWith("/getLoggedInUser"))
-                    Reply(context, string.Format("{{\"uid\": 1, \"uname\": {0}, \"portrait\": \"\"}}", Server.Json(UserName)));
+                    Server.ReplyJson(context, string.Format("{{\"uid\": 1, \"uname\": {0}, \"portrait\": \"\"}}", Server.Json(UserName)));
                 else if (path.EndsWith("/quota"))
-                    Reply(context, string.Format("{{\"quota\": {0}, \"used\": {1}}}", _store.Used() + new DriveInfo(Path.GetPathRoot(_store.Root)).AvailableFreeSpace, _store.Used()));
+                    Server.ReplyJson(context, string.Format("{{\"quota\": {0}, \"used\": {1}}}", _store.Used() + new DriveInfo(Path.GetPathRoot(_store.Root)).AvailableFreeSpace, _store.Used()));
                 else if (path.EndsWith("/file"))
                     File(context, query);
                 else
@@ -76,12 +76,12 @@ namespace StandInServer
                 byte[] block = ReadBody(context);
                 string md5 = BitConverter.ToString(MD5.Create().ComputeHash(block)).Replace("-", "").ToLowerInvariant();
                 System.IO.File.WriteAllBytes(Path.Combine(_state, "blocks", md5), block);
-                Reply(context, string.Format("{{\"md5\": \"{0}\"}}", md5));
+                Server.ReplyJson(context, string.Format("{{\"md5\": \"{0}\"}}", md5));
             }
             else if (method == "upload")
             {
                 Write(query["path"], ReadBody(context));
-                Reply(context, Meta(_store.Find(query["path"])));
+                Server.ReplyJson(context, Meta(_store.Find(query["path"])));
             }
             else if (method == "createsuperfile")
             {
@@ -93,7 +93,7 @@ namespace StandInServer
                     return;
                 }
                 Write(query["path"], blocks.SelectMany(System.IO.File.ReadAllBytes).ToArray());
-                Reply(context, Meta(_store.Find(query["path"])));
+                Server.ReplyJson(context, Meta(_store.Find(query["path"])));
             }
             else if (method == "diff")
             {
@@ -107,7 +107,7 @@ namespace StandInServer
                     return;
                 }
                 Directory.CreateDirectory(_store.Local(query["path"]));
-                Reply(context, Meta(_store.Find(query["path"])));
+                Server.ReplyJson(context, Meta(_store.Find(query["path"])));
             }
             else if (item == null)
             {
@@ -115,12 +115,12 @@ namespace StandInServer
             }
             else if (method == "meta")
             {
-                Reply(context, "{\"list\": [" + Meta(item) + "]}");
+                Server.ReplyJson(context, "{\"list\": [" + Meta(item) + "]}");
             }
             else if (method == "list")
             {
                 var children = item is DirectoryInfo ? ((DirectoryInfo)item).EnumerateFileSystemInfos() : new FileSystemInfo[0];
-                Reply(context, "{\"list\": [" + string.Join(", ", children.Select(Meta)) + "]}");
+                Server.ReplyJson(context, "{\"list\": [" + string.Join(", ", children.Select(Meta)) + "]}");
             }
             else if (method == "download")
             {
@@ -132,7 +132,7 @@ namespace StandInServer
                     Directory.Delete(item.FullName, true);
                 else
                     System.IO.File.Delete(item.FullName);
-                Reply(context, "{}");
+                Server.ReplyJson(context, "{}");
             }
             else if (method == "move")
             {
@@ -147,7 +147,7 @@ namespace StandInServer
                     Directory.Move(item.FullName, to);
                 else
                     System.IO.File.Move(item.FullName, to);
-                Reply(context, "{}");
+                Server.ReplyJson(context, "{}");
             }
             else
             {
@@ -199,7 +199,7 @@ namespace StandInServer
                 ? string.Format("{{\"path\": {0}, \"ctime\": 0, \"mtime\": 0, \"size\": 0, \"isdir\": {1}, \"isdelete\": true}}",
                     Server.Json(change.Key), change.Value.Item1.StartsWith("True") ? "true" : "false")
                 : Meta(_store.Find(change.Key)));
-            Reply(context, string.Format("{{\"entries\": [{0}], \"has_more\": {1}, \"reset\": {2}, \"cursor\": \"{3}\"}}",
+            Server.ReplyJson(context, string.Format("{{\"entries\": [{0}], \"has_more\": {1}, \"reset\": {2}, \"cursor\": \"{3}\"}}",
                 string.Join(", ", entries), changes.Count > page.Count ? "true" : "false", before == null ? "true" : "false", _store.Save(after)));
         }
 
@@ -236,7 +236,7 @@ namespace StandInServer
             string access = Guid.NewGuid().ToString("N"), refresh = Guid.NewGuid().ToString("N");
             known.Add(new[] { access, refresh, DateTime.UtcNow.AddSeconds(ExpiresIn).Ticks.ToString() });
             System.IO.File.WriteAllLines(tokens, known.Select(t => string.Join("\t", t)));
-            Reply(context, string.Format("{{\"access_token\": \"{0}\", \"refresh_token\": \"{1}\", \"expires_in\": {2}, \"scope\": \"basic netdisk\", \"session_key\": \"\", \"session_secret\": \"\"}}",
+            Server.ReplyJson(context, string.Format("{{\"access_token\": \"{0}\", \"refresh_token\": \"{1}\", \"expires_in\": {2}, \"scope\": \"basic netdisk\", \"session_key\": \"\", \"session_secret\": \"\"}}",
                 access, refresh, ExpiresIn));
         }
 
@@ -274,11 +274,6 @@ namespace StandInServer
         private static long Unix(DateTime utc)
         {
             return (long)(utc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-        }
-
-        private static void Reply(HttpListenerContext context, string json)
-        {
-            Server.Reply(context, 200, json, "application/json");
         }
 
         private static void Error(HttpListenerContext context, int status, int code, string message)

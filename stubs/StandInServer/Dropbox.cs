@@ -69,7 +69,7 @@ namespace StandInServer
                 case "account":
                     long used = _store.Used();
                     long quota = used + new DriveInfo(Path.GetPathRoot(_store.Root)).AvailableFreeSpace;
-                    Json(context, string.Format("{{\"display_name\": {0}, \"uid\": \"1\", \"country\": \"\", \"referral_link\": \"\", \"quota_info\": {{\"quota\": {1}, \"normal\": {2}, \"shared\": 0}}}}",
+                    Server.ReplyJson(context, string.Format("{{\"display_name\": {0}, \"uid\": \"1\", \"country\": \"\", \"referral_link\": \"\", \"quota_info\": {{\"quota\": {1}, \"normal\": {2}, \"shared\": 0}}}}",
                         Server.Json(DisplayName), quota, used));
                     break;
                 case "metadata":
@@ -77,14 +77,14 @@ namespace StandInServer
                     if (item == null)
                         Server.Reply(context, 404, "{\"error\": \"Path not found\"}", "application/json");
                     else
-                        Json(context, Meta(item, query["list"] == "true"));
+                        Server.ReplyJson(context, Meta(item, query["list"] == "true"));
                     break;
                 case "search":
                     var folder = _store.Find(query["path"]) as DirectoryInfo;
                     int limit = int.Parse(query["file_limit"] ?? "1000");
                     var hits = folder == null ? new FileSystemInfo[0] : folder.EnumerateFileSystemInfos("*", SearchOption.AllDirectories)
                         .Where(i => i.Name.IndexOf(query["query"], StringComparison.OrdinalIgnoreCase) >= 0).Take(limit);
-                    Json(context, "[" + string.Join(", ", hits.Select(i => Meta(i, false))) + "]");
+                    Server.ReplyJson(context, "[" + string.Join(", ", hits.Select(i => Meta(i, false))) + "]");
                     break;
                 case "fileops":
                     FileOp(context, segments[3], query);
@@ -113,7 +113,7 @@ namespace StandInServer
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     File.Copy(upload, target, true);
                     File.Delete(upload);
-                    Json(context, Meta(new FileInfo(target), false));
+                    Server.ReplyJson(context, Meta(new FileInfo(target), false));
                     break;
                 default:
                     Server.Reply(context, 404, "no such call");
@@ -131,7 +131,7 @@ namespace StandInServer
                     return;
                 }
                 var created = Directory.CreateDirectory(_store.Local(query["path"]));
-                Json(context, Meta(created, false));
+                Server.ReplyJson(context, Meta(created, false));
                 return;
             }
             var item = _store.Find(operation == "move" ? query["from_path"] : query["path"]);
@@ -147,7 +147,7 @@ namespace StandInServer
                     Directory.Delete(item.FullName, true);
                 else
                     File.Delete(item.FullName);
-                Json(context, meta);
+                Server.ReplyJson(context, meta);
             }
             else if (operation == "move")
             {
@@ -162,7 +162,7 @@ namespace StandInServer
                     Directory.Move(item.FullName, to);
                 else
                     File.Move(item.FullName, to);
-                Json(context, Meta(_store.Find(query["to_path"]), false));
+                Server.ReplyJson(context, Meta(_store.Find(query["to_path"]), false));
             }
             else
             {
@@ -198,7 +198,7 @@ namespace StandInServer
             Dictionary<string, string> now = _store.State();
             var entries = _store.Changes(before, now).Select(change => string.Format("[{0}, {1}]",
                 Server.Json(change.Key), change.Value.Item2 == null ? "null" : Meta(_store.Find(change.Key), false)));
-            Json(context, string.Format("{{\"entries\": [{0}], \"reset\": {1}, \"cursor\": \"{2}\", \"has_more\": false}}",
+            Server.ReplyJson(context, string.Format("{{\"entries\": [{0}], \"reset\": {1}, \"cursor\": \"{2}\", \"has_more\": false}}",
                 string.Join(", ", entries), before == null ? "true" : "false", _store.Save(now)));
         }
 
@@ -289,11 +289,6 @@ namespace StandInServer
         private static string Date(DateTime utc)
         {
             return utc.ToString("ddd, dd MMM yyyy HH:mm:ss +0000", CultureInfo.InvariantCulture);
-        }
-
-        private static void Json(HttpListenerContext context, string json)
-        {
-            Server.Reply(context, 200, json, "application/json");
         }
     }
 }

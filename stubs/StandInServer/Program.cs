@@ -100,6 +100,11 @@ namespace StandInServer
             context.Response.Close();
         }
 
+        public static void ReplyJson(HttpListenerContext context, string json)
+        {
+            Reply(context, 200, json, "application/json");
+        }
+
         /// <summary>
         /// value as a JSON string literal.
         /// </summary>

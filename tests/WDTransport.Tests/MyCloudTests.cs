@@ -119,11 +119,6 @@ namespace WDTransport.Tests
             return Path.Combine(StandIn.Win32Root, byName ? "localhost" : "127.0.0.1", "Public");
         }
 
-        private static string Rooted(ISession session, string path)
-        {
-            return session.PathHelper.Combine(session.Folder.TransportPath, path, '\\');
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -162,9 +157,9 @@ namespace WDTransport.Tests
             session.Folder.Folder("mv").CreateFullPath();
             TestFiles.Put(session, @"mv\a.txt", new byte[] { 1 });
             TestFiles.Put(session, @"mv\b.txt", new byte[] { 2 });
-            session.Folder.File(@"mv\a.txt").Move(Rooted(session, @"mv\c.txt"), false);
-            Assert.Throws<System.Runtime.InteropServices.COMException>(() => session.Folder.File(@"mv\c.txt").Move(Rooted(session, @"mv\b.txt"), false));
-            session.Folder.File(@"mv\c.txt").Move(Rooted(session, @"mv\b.txt"), true);
+            session.Folder.File(@"mv\a.txt").Move(TestFiles.Rooted(session, @"mv\c.txt"), false);
+            Assert.Throws<System.Runtime.InteropServices.COMException>(() => session.Folder.File(@"mv\c.txt").Move(TestFiles.Rooted(session, @"mv\b.txt"), false));
+            session.Folder.File(@"mv\c.txt").Move(TestFiles.Rooted(session, @"mv\b.txt"), true);
             Assert.Equal(new byte[] { 1 }, TestFiles.Get(session, @"mv\b.txt"));
             Assert.Equal(new[] { "b.txt" }, Directory.GetFiles(Path.Combine(Share(byName), "mv")).Select(Path.GetFileName));
         }

@@ -60,11 +60,6 @@ namespace WDTransport.Tests
             _session = SambaShares.Open(shares.Share);
         }
 
-        private string Rooted(string path)
-        {
-            return _session.PathHelper.Combine(_session.Folder.TransportPath, path, '\\');
-        }
-
         [Fact]
         public void LoginConnectsTheShareOnlyWithTheRightPassword()
         {
@@ -117,18 +112,18 @@ namespace WDTransport.Tests
             _session.Folder.Folder("mv").Create();
             TestFiles.Put(_session, @"mv\a.txt", new byte[] { 1 });
             TestFiles.Put(_session, @"mv\b.txt", new byte[] { 2 });
-            _session.Folder.File(@"mv\a.txt").Move(Rooted(@"mv\c.txt"), false);
+            _session.Folder.File(@"mv\a.txt").Move(TestFiles.Rooted(_session, @"mv\c.txt"), false);
             Assert.Equal(new byte[] { 1 }, TestFiles.Get(_session, @"mv\c.txt"));
 
-            var refused = Assert.Throws<COMException>(() => _session.Folder.File(@"mv\c.txt").Move(Rooted(@"mv\b.txt"), false));
+            var refused = Assert.Throws<COMException>(() => _session.Folder.File(@"mv\c.txt").Move(TestFiles.Rooted(_session, @"mv\b.txt"), false));
             Assert.Equal(unchecked((int)0x800700B7), refused.HResult);
-            _session.Folder.File(@"mv\c.txt").Move(Rooted(@"mv\b.txt"), true);
+            _session.Folder.File(@"mv\c.txt").Move(TestFiles.Rooted(_session, @"mv\b.txt"), true);
             Assert.Equal(new byte[] { 1 }, TestFiles.Get(_session, @"mv\b.txt"));
 
             _session.Folder.Folder(@"mv\sub\deep").CreateFullPath();
-            _session.Folder.Folder(@"mv\sub").Move(Rooted(@"mv\sub2"), false);
+            _session.Folder.Folder(@"mv\sub").Move(TestFiles.Rooted(_session, @"mv\sub2"), false);
             Assert.True(Directory.Exists(Path.Combine(_shares.Share, "mv", "sub2", "deep")));
-            Assert.Throws<COMException>(() => _session.Folder.Folder(@"mv\sub2").Move(Rooted(@"mv\b.txt"), false));
+            Assert.Throws<COMException>(() => _session.Folder.Folder(@"mv\sub2").Move(TestFiles.Rooted(_session, @"mv\b.txt"), false));
         }
 
         [Fact]

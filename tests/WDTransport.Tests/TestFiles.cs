@@ -23,6 +23,14 @@ namespace WDTransport.Tests
             File.Delete(local);
         }
 
+        /// <summary>
+        /// The whole transport path of a path below the session's root folder, as a move is given it.
+        /// </summary>
+        public static string Rooted(ISession session, string path)
+        {
+            return session.PathHelper.Combine(session.Folder.TransportPath, path, '\\');
+        }
+
         public static byte[] Get(ISession session, string remote)
         {
             using (IStream stream = session.Folder.File(remote).OpenRead())
