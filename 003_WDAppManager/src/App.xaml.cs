@@ -31,9 +31,9 @@ namespace WDAppManager
             }
 
             Model model = Model.Instance;
-            model.RegisterWaitHandles();
             // The menu comes first: notifications and the exit callback use it.
             model.InitializeMenuPlugins();
+            model.RegisterWaitHandles();
             model.InitializeNotificationPlugins();
             model.InitializePlugins();
             model.ProcessCommandLine();
@@ -42,6 +42,8 @@ namespace WDAppManager
             _pipeManager.Start();
 
             var window = new NotifyIconWindow(model.MenuViewModel);
+            // The icon is otherwise created on Loaded, after notifications already queued could show a tip.
+            window.TrayIcon.ForceCreate(false);
             model.NotificationViewModel.NotificationBallonTipEvent += (sender, tip) => window.TrayIcon.ShowNotification(tip.TipTitle, tip.TipText);
             window.Show();
 

@@ -47,6 +47,8 @@ namespace WDAppManager
         internal NotifyIconWindow(MenuViewModel viewmodel)
         {
             InitializeComponent();
+            // The resource is internal, which x:Static in the XAML cannot reach.
+            TrayIcon.Icon = Properties.Resources.Icon_SystemTray_WD;
             this.DataContext = viewmodel;
             this.FontSize = 12.0;
             this.FontFamily = LocaleMgr.Instance.Font;

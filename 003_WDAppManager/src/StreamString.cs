@@ -17,20 +17,27 @@ namespace WDAppManager
             _stream = stream;
         }
 
+        /// <summary>
+        /// Reads one string; at the end of the stream (the client gone) gives what was read, empty
+        /// when nothing was.
+        /// </summary>
         public string ReadString()
         {
-            int length = _stream.ReadByte() * 256;
-            length += _stream.ReadByte();
+            int high = _stream.ReadByte();
+            int low = _stream.ReadByte();
+            if (high < 0 || low < 0)
+                return string.Empty;
+            int length = high * 256 + low;
             var buffer = new byte[length];
             int read = 0;
             while (read < length)
             {
                 int count = _stream.Read(buffer, read, length - read);
                 if (count <= 0)
-                    throw new EndOfStreamException();
+                    break;
                 read += count;
             }
-            return _encoding.GetString(buffer);
+            return _encoding.GetString(buffer, 0, read);
         }
 
         /// <summary>
