@@ -199,7 +199,8 @@ namespace ObsaVio.BackupBA
                 }
 
                 // Without a window this runs the dispatcher captured at the start, so a silent run
-                // stays here until something else shuts that dispatcher down.
+                // stays here until the model shuts that dispatcher down: after the apply, or when
+                // detect or planning fails.
                 Dispatcher.Run();
             }
             catch (Exception updateErr)
@@ -209,8 +210,9 @@ namespace ObsaVio.BackupBA
             finally
             {
                 // Runs on every path, including the single-instance and OS-check early returns,
-                // and always reports exit code 0.
-                Engine.Quit(0);
+                // and reports the model's result: the status of the apply, or of a failed detect or
+                // plan, and 0 where none of them ran.
+                Engine.Quit(Model != null ? Model.Result : 0);
             }
 
         }

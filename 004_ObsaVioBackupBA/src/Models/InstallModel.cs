@@ -61,10 +61,10 @@ namespace ObsaVio.BackupBA.Models
                 // setting the same name; the wait below fires once because executeOnlyOnce is
                 // true.
                 BackupInstallerShutdownEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "BackupInstaller-EXIT-EVENT-56393B91-A12A-47F6-921B-31EAA70DE5A3");
-                ThreadPool.RegisterWaitForSingleObject(BackupInstallerShutdownEvent, BackupInstallerShutdownCallback, null, -1, true);
                 // Clears a signal left on an event that already existed under this name, so an old
                 // request does not close the installer at once.
                 BackupInstallerShutdownEvent.Reset();
+                ThreadPool.RegisterWaitForSingleObject(BackupInstallerShutdownEvent, BackupInstallerShutdownCallback, null, -1, true);
             }
             catch (Exception ex)
             {
@@ -338,7 +338,7 @@ namespace ObsaVio.BackupBA.Models
             }
             else
             {
-                State = InstallationState.Failed;
+                FailBeforeApply(e.Status);
             }
 
             // Set on both success and failure so a thread waiting for detection is always
@@ -420,7 +420,21 @@ namespace ObsaVio.BackupBA.Models
             }
             else
             {
-                State = InstallationState.Failed;
+                FailBeforeApply(e.Status);
+            }
+        }
+
+        /// <summary>
+        /// A failed detect or plan keeps its status as the run's result; without the full UI nothing
+        /// else ends the run, so it shuts down as a finished apply does.
+        /// </summary>
+        private void FailBeforeApply(int status)
+        {
+            State = InstallationState.Failed;
+            Result = status;
+            if (Command.Display < Display.Full)
+            {
+                Shutdown();
             }
         }
 
