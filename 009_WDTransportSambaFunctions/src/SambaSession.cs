@@ -132,7 +132,7 @@ namespace WDTransportSamba.Functions
                     ulong totalNumberOfFreeBytes;
                     ulong totalNumberOfBytes;
                     ulong freeBytesAvailable;
-                    if (WinApi.GetDiskFreeSpaceEx(root, out totalNumberOfFreeBytes, out totalNumberOfBytes, out freeBytesAvailable))
+                    if (WinApi.GetDiskFreeSpaceEx(root, out freeBytesAvailable, out totalNumberOfBytes, out totalNumberOfFreeBytes))
                     {
                         storageInfo.TotalCapacity = totalNumberOfBytes;
                         // Reports the bytes free to the calling user, which can be below the

@@ -77,6 +77,10 @@ namespace WDTransport.Tests
         {
             IStorageInfo info = _session.StorageInfo;
             Assert.True(info.TotalCapacity > 0 && info.FreeCapacity > 0 && info.FreeCapacity <= info.TotalCapacity);
+            // Free is what the volume leaves to the caller, not its total free bytes (reserved blocks included).
+            var drive = new DriveInfo(Path.GetPathRoot(_shares.Share));
+            long free = (long)info.FreeCapacity;
+            Assert.True(Math.Abs(free - drive.AvailableFreeSpace) < Math.Abs(free - drive.TotalFreeSpace));
         }
 
         [Fact]
