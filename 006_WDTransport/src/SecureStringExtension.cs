@@ -69,20 +69,28 @@ namespace WDTransport
             }
 
             Byte[] plaintext = System.Text.Encoding.Unicode.GetBytes(securePassword.ConvertToUnsecureString());
-            // LocalMachine scope lets any account on this machine decrypt the value, but the
-            // string cannot be decrypted on another machine.
-            Byte[] ciphertext = ProtectedData.Protect(plaintext, entropy, DataProtectionScope.LocalMachine);
+            // CurrentUser scope: only this account on this machine can decrypt the value.
+            Byte[] ciphertext = ProtectedData.Protect(plaintext, entropy, DataProtectionScope.CurrentUser);
             return Convert.ToBase64String(ciphertext);
         }
 
         /// <summary>
         /// Reverses ConvertToEncryptedString; input that is not Base64 throws FormatException and
-        /// data protected elsewhere fails in Unprotect.
+        /// data protected elsewhere fails in Unprotect. A value stored before with LocalMachine
+        /// scope is still read; it is written back with CurrentUser scope on its next save.
         /// </summary>
         public static SecureString ConvertToEncryptedSecureString(this string password)
         {
             Byte[] ciphertext = Convert.FromBase64String(password);
-            Byte[] plaintext = ProtectedData.Unprotect(ciphertext, entropy, DataProtectionScope.LocalMachine);
+            Byte[] plaintext;
+            try
+            {
+                plaintext = ProtectedData.Unprotect(ciphertext, entropy, DataProtectionScope.CurrentUser);
+            }
+            catch (CryptographicException)
+            {
+                plaintext = ProtectedData.Unprotect(ciphertext, entropy, DataProtectionScope.LocalMachine);
+            }
             return System.Text.Encoding.Unicode.GetString(plaintext).ConvertToSecureString();
         }
     }

@@ -1,6 +1,8 @@
 using System;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using WDTransport;
 using WDTransport.Extensions;
 using WDTransport.Factories;
@@ -136,6 +138,11 @@ namespace WDTransport.Tests
             string encrypted = "s3cret".ConvertToSecureString().ConvertToEncryptedString();
             Assert.DoesNotContain("s3cret", encrypted);
             Assert.Equal("s3cret", encrypted.ConvertToEncryptedSecureString().ConvertToUnsecureString());
+            // Only this account may decrypt it; a value stored with machine scope before still reads.
+            byte[] entropy = new byte[4];
+            Assert.Throws<CryptographicException>(() => ProtectedData.Unprotect(Convert.FromBase64String(encrypted), entropy, DataProtectionScope.LocalMachine));
+            string stored = Convert.ToBase64String(ProtectedData.Protect(Encoding.Unicode.GetBytes("old"), entropy, DataProtectionScope.LocalMachine));
+            Assert.Equal("old", stored.ConvertToEncryptedSecureString().ConvertToUnsecureString());
         }
 
         [Fact]
