@@ -1,6 +1,7 @@
 // Stand-in for the Dropbox v1 HTTP API (api, api-content and www hosts, here under /api, /api-content
 // and /www of the stand-in server), serving a folder on disk as the user's Dropbox. Requests are
 // checked against OAuth 1.0 HMAC-SHA1 signatures made with the application key and secret below.
+// GET /api-content/1/chunked_upload-errors?next=N makes the next N chunked uploads fail with 503.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -30,6 +31,7 @@ namespace StandInServer
         /// Request tokens: secret, and whether the user has approved it.
         /// </summary>
         private readonly Dictionary<string, Tuple<string, bool>> _requestTokens = new Dictionary<string, Tuple<string, bool>>();
+        private int _uploadErrors;
 
         /// <param name="folder">data: files/ is the user's Dropbox; tokens, uploads and cursors are kept beside it</param>
         public Dropbox(string folder)
@@ -54,6 +56,11 @@ namespace StandInServer
                     Authorize(context, query["oauth_token"]);
                 else if (call == "oauth/access_token")
                     AccessToken(context, query["oauth_token"]);
+                else if (call == "chunked_upload-errors")
+                {
+                    _uploadErrors = int.Parse(query["next"] ?? "1");
+                    Server.Reply(context, 200, "ok");
+                }
                 else if (!SignatureValid(context, AccessTokenSecret(query["oauth_token"])))
                     Server.Reply(context, 401, "{\"error\": \"Invalid or expired token.\"}", "application/json");
                 else
@@ -100,6 +107,13 @@ namespace StandInServer
                         Server.Reply(context, 200, File.ReadAllBytes(file.FullName), "application/octet-stream");
                     break;
                 case "chunked_upload":
+                    if (_uploadErrors > 0)
+                    {
+                        _uploadErrors--;
+                        context.Request.InputStream.CopyTo(Stream.Null);
+                        Server.Reply(context, 503, "{\"error\": \"Service unavailable\"}", "application/json");
+                        break;
+                    }
                     ChunkedUpload(context, query["upload_id"], long.Parse(query["offset"] ?? "0"));
                     break;
                 case "commit_chunked_upload":

@@ -114,6 +114,12 @@ namespace WDTransport.Tests
             Assert.Equal(new[] { "c", "f.txt" }, items.Select(i => i.Name.TrimEnd('/', '\\')).OrderBy(n => n));
             Assert.Equal(5UL, items.OfType<IFile>().Single().Size);
             Assert.True(_session.Folder.Folder(@"ls\b\c").Exists);
+            Put(@"ls\f.txtdir\f.txt", new byte[] { 1 });
+            Assert.True(_session.Folder.File(@"ls\f.txtdir\f.txt").Exists);
+            DateTime written = _session.Folder.Folder(@"ls\b").LastWriteTimeUTC;
+            Assert.Equal(DateTimeKind.Utc, written.Kind);
+            DateTime local = Directory.GetLastWriteTimeUtc(System.IO.Path.Combine(Files, "ls", "b"));
+            Assert.Equal(local.AddTicks(-(local.Ticks % TimeSpan.TicksPerSecond)), written);
         }
 
         [Fact]
@@ -126,6 +132,27 @@ namespace WDTransport.Tests
             Assert.Equal(data, Get(@"put\big.bin"));
             Assert.Empty(Get(@"put\empty.bin"));
             Assert.True(_session.Folder.File(@"put\empty.bin").Exists);
+
+            // Each synchronous write makes the whole file of its buffer.
+            using (IStream stream = _session.Folder.File(@"put\twice.bin").OpenWrite(true))
+            {
+                stream.Write(new byte[] { 1, 2, 3 }, 3);
+                stream.Write(new byte[] { 4 }, 1);
+            }
+            Assert.Equal(new byte[] { 4 }, Get(@"put\twice.bin"));
+        }
+
+        [Fact]
+        public void PutFailsWhenEveryAttemptAtAChunkFails()
+        {
+            var data = new byte[5 * 1024 * 1024];
+            new Random(8).NextBytes(data);
+            // The test settings allow two attempts a chunk; both of the first chunk's fail.
+            using (var client = new WebClient())
+                client.DownloadString(_account.Url + "api-content/1/chunked_upload-errors?next=2");
+            var e = Assert.ThrowsAny<Exception>(() => Put(@"fail\big.bin", data));
+            Assert.IsType<WebException>(e.GetBaseException());
+            Assert.False(File.Exists(System.IO.Path.Combine(Files, "fail", "big.bin")));
         }
 
         [Fact]
@@ -170,7 +197,7 @@ namespace WDTransport.Tests
         }
 
         [Fact]
-        public void ChangesReportsCreatedAndChangedItemsOnceWithTheirKind()
+        public void ChangesReportsCreatedChangedAndDeletedItemsOnceWithTheirKind()
         {
             Put(@"changes\old.txt", new byte[] { 1 });
             Put(@"changes\gone.txt", new byte[] { 1 });
@@ -184,19 +211,31 @@ namespace WDTransport.Tests
             _session.Folder.File(@"changes\gone.txt").Delete();
 
             var seen = new System.Collections.Generic.List<IItem>();
+            var deleted = new System.Collections.Generic.List<IItem>();
             journal = _session.CreateJournal();
             journal.Cursor = cursor;
-            journal.NotifyChanges((item, reason) => seen.Add(item), CancellationToken.None);
+            // A callback that fails leaves the cursor where it was, so nothing is lost.
+            Assert.Throws<IOException>(() => journal.NotifyChanges((item, reason) => { throw new IOException(); }, CancellationToken.None));
+            Assert.Equal(cursor, journal.Cursor);
+            journal.NotifyChanges((item, reason) => (reason.FileDelete() ? deleted : seen).Add(item), CancellationToken.None);
             Assert.NotEqual(cursor, journal.Cursor);
 
             var names = seen.Where(i => i.TransportPath.Contains("changes")).Select(i => (i is IFolder ? "d " : "f ") + i.TransportPath.Replace('/', '\\').Split(new[] { @"changes\" }, StringSplitOptions.None)[1].TrimEnd('\\')).OrderBy(n => n);
             // The folder "changes" itself changed too: its contents did.
             Assert.Equal(new[] { "d ", "d new", "f new\\b.txt", "f old.txt" }, names);
+            Assert.EndsWith(@"changes\gone.txt", deleted.Single().TransportPath.Replace('/', '\\'));
             Assert.Equal(2UL, seen.OfType<IFile>().Single(f => f.TransportPath.EndsWith("old.txt")).Size);
 
             var again = new System.Collections.Generic.List<IItem>();
             journal.NotifyChanges((item, reason) => again.Add(item), CancellationToken.None);
             Assert.Empty(again);
+        }
+
+        [Fact]
+        public void UrlPathsTokenizeFromTheirRoot()
+        {
+            Assert.Equal(new[] { "https://host/dropbox/", "a.txt" }, _session.PathHelper.Tokenize("https://host/dropbox/a.txt"));
+            Assert.Equal(new[] { @"dropbox:x\", @"dropbox\", @"a\", "b.txt" }, _session.PathHelper.Tokenize(@"dropbox:x\dropbox\a\b.txt"));
         }
 
         [Fact]

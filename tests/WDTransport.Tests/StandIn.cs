@@ -72,6 +72,7 @@ namespace WDTransport.Tests
             SetPluginSettings("WDTransportDropbox.dll.config", server.Url,
                 "BaseURL", "api{0}/1/{1}", "RequestTokenURL", "api/1/oauth/request_token",
                 "AuthorizeURL", "www/1/oauth/authorize", "AccessTokenURL", "api/1/oauth/access_token");
+            SetPluginSettings("WDTransportDropbox.dll.config", "", "UploadRetryCount", "2", "UploadSleepTime", "1");
             return server;
         }
 

@@ -437,7 +437,10 @@ namespace WDTransportDropbox.Factories
                 }
 
                 // This will exception if we are unauthorized at this point
-                GetHasValidCredentials(true);
+                if (!GetHasValidCredentials(true))
+                {
+                    throw new UnauthorizedAccessException();
+                }
             }
         }
 

@@ -347,9 +347,8 @@ namespace WDTransportDropbox.Functions
 					{
 						s = 10000;
 					}
-					// The setting is read as ticks, not milliseconds. The default 10000 ticks is 1
-					// ms.
-					_sleepTime = new TimeSpan((long)s);
+					// The setting is in milliseconds. The default 10000 is 10 s.
+					_sleepTime = TimeSpan.FromMilliseconds(s);
 				}
 				return _sleepTime.Value;
 			}
@@ -402,9 +401,9 @@ namespace WDTransportDropbox.Functions
 					{
 						s = 10000;
 					}
-					// Ticks again: a value of 10000000 gives a one-second pause between upload
+					// Milliseconds again: a value of 1000 gives a one-second pause between upload
 					// retries.
-					_uploadSleepTime = new TimeSpan((long)s);
+					_uploadSleepTime = TimeSpan.FromMilliseconds(s);
 				}
 				return _uploadSleepTime.Value;
 			}
@@ -737,8 +736,7 @@ namespace WDTransportDropbox.Functions
 			bool retry = true;
 			ulong currentRetryCount = UploadRetryCount;
 			// Every WebException uses up one attempt. If all attempts fail with retryable errors,
-			// the loop ends and the freshly built response is returned, with a null UploadID and
-			// offset 0.
+			// the last one is rethrown.
 			while (retry && (0 < currentRetryCount))
 			{
 				try
@@ -781,7 +779,7 @@ namespace WDTransportDropbox.Functions
 								retry = true;
 						}	
 					}
-					if (retry)
+					if (retry && 0 < currentRetryCount)
 					{
 						Thread.Sleep(UploadSleepTime);
 					}
@@ -963,7 +961,7 @@ namespace WDTransportDropbox.Functions
 			{
 				Monitor.Enter(outStream);
 				retVal.CopyTo(outStream);
-				string responseString = Encoding.UTF8.GetString(outStream.GetBuffer());
+				string responseString = Encoding.UTF8.GetString(outStream.GetBuffer(), 0, (int)outStream.Length);
 				LogString(responseString);
 				outStream.Seek(0, SeekOrigin.Begin);
 				retVal = outStream;
@@ -971,11 +969,10 @@ namespace WDTransportDropbox.Functions
 			catch (Exception)
 			{
 				outStream.Dispose();
+				throw;
 			}
 			finally
 			{
-				outStream.Seek(0, SeekOrigin.Begin);
-				retVal = outStream;
 				Monitor.Exit(outStream);
 			}
 			return retVal;

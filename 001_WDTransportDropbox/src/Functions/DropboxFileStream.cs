@@ -273,6 +273,10 @@ namespace WDTransportDropbox.Functions
             }
 
             CommitChunkedUpload(UploadResponse.UploadID);
+
+            // The committed upload is done: the next write begins a new one at offset zero.
+            UploadResponse = new ChunkedUploadResponse();
+            HasWrittenData = false;
         }
             
         public void CommitChunkedUpload(string uploadID)

@@ -197,7 +197,7 @@ namespace WDTransportDropbox.Functions
                 if(item != null)
                 {
                     // One server modified time fills all three timestamps.
-                    CreationTimeUTC = LastAccessTimeUTC = LastWriteTimeUTC = DateTime.Parse(item.Modified);
+                    CreationTimeUTC = LastAccessTimeUTC = LastWriteTimeUTC = DateTime.FromFileTimeUtc(DateTime.Parse(item.Modified).ToFileTimeUtc());
                     Attributes = ItemAttributes.Normal | ItemAttributes.Directory;
                     Size = Convert.ToUInt64(item.Bytes);
 

@@ -62,7 +62,11 @@ namespace WDTransportDropbox.Functions
         /// </summary>
         public void Dispose()
         {
-            // Nothing to do here (Dropbox provides no possible callbacks to worry about, connections are no-kept alive)
+            // Dropbox provides no possible callbacks to worry about, connections are no-kept alive;
+            // only the wait handles are closed.
+            PendingChangesEvent.Close();
+            NotifyChangesEvent.Close();
+            FaultedEvent.Close();
         }
 
         /// <summary>
@@ -124,41 +128,42 @@ namespace WDTransportDropbox.Functions
                 for(int index = 0; index < delta.Entries.Count; index++)
                 {
                     // Find the item and fire the events...
-                    try
+                    // Stop if we are asked; the cursor stays where it was, so the entries not yet
+                    // reported come again on the next call.
+                    if(cancellationToken.WaitHandle.WaitOne(0)) return;
+
+                    // We can ignore rename events (first string is null)
+                    // because when they are supplied, the following event
+                    // for the new name is also received
+                    if(delta.Entries[index].Length == 1) continue;
+
+                    // For some reason, Dropbox doesn't believe in consistency so this path looks like "number2/NumberedFile X.TXT" - due to Dropbox's case preservation?!
+                    // Note: use the session PathHelper member to determine path separator: / or \ depending on host os
+                    var fixedPath = Session.PathHelper.Combine(Session.Folder.FullName, delta.Entries[index][0].ToString(), '\\').Replace('/', '\\').TrimStart(new char[] { '\\' });
+
+                    // Second entry should be file metadata...
+                    IItem item = null;
+                    ChangeReasons reason = ChangeReasons.Unknown;
+                    // A null second element means the item was deleted; the service does not say
+                    // whether it was a file or a folder, so it is reported as a file at that path.
+                    if(delta.Entries[index][1] != null)
                     {
-                        // Stop if we are asked...
-                        if(cancellationToken.WaitHandle.WaitOne(0)) break;
-
-                        // We can ignore rename events (first string is null)
-                        // because when they are supplied, the following event
-                        // for the new name is also received
-                        if(delta.Entries[index].Length == 1) continue;
-
-                        // For some reason, Dropbox doesn't believe in consistency so this path looks like "number2/NumberedFile X.TXT" - due to Dropbox's case preservation?!
-                        // Note: use the session PathHelper member to determine path separator: / or \ depending on host os
-                        var fixedPath = Session.PathHelper.Combine(Session.Folder.FullName, delta.Entries[index][0].ToString(), '\\').Replace('/', '\\').TrimStart(new char[] { '\\' });
-
-                        // Second entry should be file metadata...
-                        IItem item = null;
-                        // A null second element means no metadata was sent, and no callback fires
-                        // for that entry.
-                        if(delta.Entries[index][1] != null)
-                        {
-                            // The element is cast straight to bool and picks folder or file.
-                            if((bool)(delta.Entries[index][1]))
-                                item = Session.Folder.Folder(fixedPath);
-                            else
-                                item = Session.Folder.File(fixedPath);
-                        }
-
-                        if(item != null)
-                        {
-                            // Every change is reported with an unknown reason, and an exception
-                            // from the callback is swallowed along with lookup errors.
-                            callback(item, ChangeReasons.Unknown);
-                        }
+                        // The element is cast straight to bool and picks folder or file.
+                        if((bool)(delta.Entries[index][1]))
+                            item = Session.Folder.Folder(fixedPath);
+                        else
+                            item = Session.Folder.File(fixedPath);
                     }
-                    catch { }
+                    else
+                    {
+                        item = Session.Folder.File(fixedPath);
+                        reason = ChangeReasons.FileDelete;
+                    }
+
+                    // Other changes are reported with an unknown reason. An exception from the
+                    // lookup or the callback ends the call before the cursor moves on, so the
+                    // page is read again next time.
+                    callback(item, reason);
                 }
 
                 // The contents of the Delta need to be fed back since this is a rolling token...

@@ -49,10 +49,10 @@ namespace WDTransportDropbox.Functions
         #region TokenizeExpression
 
         /// <summary>
-        /// Order matters: the first alternative takes a leading segment up to either slash, before
-        /// the URL and backslash-segment forms are tried.
+        /// Order matters: the URL root is tried first, then a leading segment up to either slash,
+        /// then the backslash-segment form.
         /// </summary>
-        private static Regex _tokenizeExpression = new Regex(@"(?i)(^.+?[\\/])|(^https?://.+[:\D]?/.+/)|(.+?\\)", RegexOptions.Compiled);
+        private static Regex _tokenizeExpression = new Regex(@"(?i)(^https?://.+[:\D]?/.+/)|(^.+?[\\/])|(.+?\\)", RegexOptions.Compiled);
 
         /// <summary>
         /// See above
