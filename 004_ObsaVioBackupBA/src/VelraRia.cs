@@ -1,6 +1,7 @@
 namespace ObsaVio.BackupBA
 {
     using System;
+    using System.Text.RegularExpressions;
     using System.Threading;
     using System.Windows;
     using System.Windows.Interop;
@@ -24,8 +25,8 @@ namespace ObsaVio.BackupBA
         public static bool IsSmartWareInstalled { get; set; }
 
         /// <summary>
-        /// True above Windows 6.0; at exactly 6.0 only when ServicePack parses as an integer of 2
-        /// or more. Any failure counts as unsupported.
+        /// True above Windows 6.0; at exactly 6.0 only when the number in ServicePack ("Service
+        /// Pack 2") is 2 or more. Any failure counts as unsupported.
         /// </summary>
         private bool IsSupportedOS
         {
@@ -43,9 +44,8 @@ namespace ObsaVio.BackupBA
                     {
                         Engine.Log(LogLevel.Error, "IsSupportedOS Major.Minor: " + Environment.OSVersion.Version.Major + "." + Environment.OSVersion.Version.Minor);
 
-                        // Only a purely numeric ServicePack string parses here; any other form
-                        // leaves the check false.
-                        if (int.TryParse(Environment.OSVersion.ServicePack, out spversion))
+                        // The number is taken from the phrase; without one the check is false.
+                        if (int.TryParse(Regex.Match(Environment.OSVersion.ServicePack, @"\d+").Value, out spversion))
                         {
                             if (spversion >= 2)
                             {
@@ -74,6 +74,11 @@ namespace ObsaVio.BackupBA
 
         private EventWaitHandle wait = new EventWaitHandle(false, EventResetMode.ManualReset);
 
+        // The run's result where it ends early: HRESULT_FROM_WIN32 of ERROR_INSTALL_ALREADY_RUNNING
+        // and of ERROR_OLD_WIN_VERSION.
+        private const int ErrorInstallAlreadyRunning = unchecked((int)0x80070652);
+        private const int ErrorOldWinVersion = unchecked((int)0x8007047E);
+
         private static Mutex _singleton = null;
 
         public static string sSmartWare14UpgradeCodeX86 = "{E69D2FCC-1127-471F-B5D2-7909A6C042E0}";
@@ -98,6 +103,7 @@ namespace ObsaVio.BackupBA
 
         protected override void Run()
         {
+            int setupError = 0;
             try
             {
                 this.Engine.Log(LogLevel.Verbose, "Launching custom VelraRia UX");
@@ -112,10 +118,11 @@ namespace ObsaVio.BackupBA
                 // run alongside.
                 _singleton = new Mutex(true, "VelraRia" + Model.Version.Major + Model.Version.Minor + Model.Version.Revision + Model.Version.Build);
                 // A zero timeout makes this a non-blocking probe: if another copy already owns the
-                // mutex, Run returns at once and the finally block still calls Engine.Quit(0).
+                // mutex, Run returns at once and the finally block quits with that result.
                 if (!_singleton.WaitOne(TimeSpan.Zero, true))
                 {
                     //There is already another instance running!
+                    Model.Result = ErrorInstallAlreadyRunning;
                     return;
                 }
 
@@ -132,6 +139,7 @@ namespace ObsaVio.BackupBA
                     if (Model.Command.Display < Display.Passive)
                     {
                         Engine.Log(LogLevel.Verbose, "OS must be >= Vista SP2 (6.0 service pack 2).");
+                        Model.Result = ErrorOldWinVersion;
                         return;
                     }
                 }
@@ -148,8 +156,9 @@ namespace ObsaVio.BackupBA
 
                     View = new InstallModelWindow();
 
-                    // Set the window handle to be the UI to make sure any dialogs are created properly parentd
-                    Model.hwnd = new WindowInteropHelper(View).Handle;
+                    // Set the window handle to be the UI to make sure any dialogs are created properly parentd;
+                    // the handle is created here, before the window is shown.
+                    Model.hwnd = new WindowInteropHelper(View).EnsureHandle();
 
                     // Setup to shut down the dispatcher when the window closes.
                     var viewDispatcher = View.Dispatcher;
@@ -171,6 +180,7 @@ namespace ObsaVio.BackupBA
                     {
                         MessageBox.Show(LocaleMgr.Instance.LookupString("MINIMUM_OS_TXT", "WDBackup"), "", MessageBoxButton.OK, MessageBoxImage.Hand);
                         Engine.Log(LogLevel.Verbose, "OS must be >= Vista SP2 (6.0 service pack 2).");
+                        Model.Result = ErrorOldWinVersion;
                         return;
                     }
                     else if (Model.Command.Action == LaunchAction.Uninstall || Model._gInstalled == true)
@@ -206,13 +216,14 @@ namespace ObsaVio.BackupBA
             catch (Exception updateErr)
             {
                 Engine.Log(LogLevel.Error, updateErr.ToString());
+                setupError = updateErr.HResult;
             }
             finally
             {
                 // Runs on every path, including the single-instance and OS-check early returns,
-                // and reports the model's result: the status of the apply, or of a failed detect or
-                // plan, and 0 where none of them ran.
-                Engine.Quit(Model != null ? Model.Result : 0);
+                // and reports a setup error, else the model's result: the status of the apply, of a
+                // failed detect or plan, or of an early return, and 0 where none of them ran.
+                Engine.Quit(setupError != 0 ? setupError : (Model != null ? Model.Result : 0));
             }
 
         }

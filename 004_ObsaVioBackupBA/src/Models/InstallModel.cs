@@ -381,7 +381,8 @@ namespace ObsaVio.BackupBA.Models
         {
             Command command = Command;
             // With no layout folder given, the current directory is used and nothing is planned
-            // when the full UI is shown.
+            // when the full UI is shown. Passive and silent runs are planned once, by
+            // DetectComplete, so only the full UI plans a given layout folder here.
             if (String.IsNullOrEmpty(command.LayoutDirectory))
             {
                 LayoutDirectory = Directory.GetCurrentDirectory();
@@ -393,7 +394,10 @@ namespace ObsaVio.BackupBA.Models
             else
             {
                 LayoutDirectory = Command.LayoutDirectory;
-                Plan(Command.Action);
+                if (Display.Full == Command.Display)
+                {
+                    Plan(Command.Action);
+                }
             }
         }
 

@@ -288,7 +288,8 @@ namespace ObsaVio.BackupBA.ViewModels
             {
                 WindowsIdentity wi = WindowsIdentity.GetCurrent();
                 string eventName = String.Format("Backups-{0}-Stop", wi.User.ToString());
-                // Manual-reset events stay signalled for every waiter until reset, not just one.
+                // Manual-reset events stay signalled for every waiter until reset or closed by all,
+                // not just one.
                 IntPtr hBackupsStopEvent = WinApi.CreateEvent(IntPtr.Zero, true, false, eventName);
                 Engine.Log(LogLevel.Verbose, "WD: Triggering " + eventName);
                 WinApi.SetEvent(hBackupsStopEvent);
@@ -299,6 +300,10 @@ namespace ObsaVio.BackupBA.ViewModels
                 // character.
                 IntPtr hWdAppManagerExitEvent = WinApi.CreateEvent(IntPtr.Zero, true, false, "WDAppManager-EXIT-EVENT-BE44F380-7CD0-403A-9CFD-967D30F366C1");
                 WinApi.SetEvent(hWdAppManagerExitEvent);
+                // The listeners hold the events open; these handles are not needed once set.
+                WinApi.CloseHandle(hBackupsStopEvent);
+                WinApi.CloseHandle(hBackupsStopAllEvent);
+                WinApi.CloseHandle(hWdAppManagerExitEvent);
                 // Uses the handle opened in the constructor instead of creating a new one.
                 WinApi.SetEvent(hExitWDBackupSettings);
             }
