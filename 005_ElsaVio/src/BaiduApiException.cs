@@ -22,8 +22,9 @@ namespace ElsaVio
         public BaiduApiException(string message, WebException webException)
             : base(message, webException)
         {
-            // With no response body, for example on a timeout, Response stays null and Code and
-            // ErrorMessage will throw.
+            // With no response body, for example on a timeout, or a body that is not JSON, such as
+            // a gateway's HTML page, Response stays null: Code is 0 and ErrorMessage the web
+            // error's message.
             if (webException.Response != null)
             {
                 using (var stream = webException.Response.GetResponseStream())
@@ -31,7 +32,14 @@ namespace ElsaVio
                     DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ErroredResponse));
                     // Expects a JSON body with error_code and error_msg; the "as" cast leaves
                     // Response null on another shape.
-                    this.Response = serializer.ReadObject(stream) as ErroredResponse;
+                    try
+                    {
+                        this.Response = serializer.ReadObject(stream) as ErroredResponse;
+                    }
+                    catch (SerializationException)
+                    {
+                        this.Response = null;
+                    }
                 }
             }
         }
@@ -43,8 +51,8 @@ namespace ElsaVio
         {
             get 
             {
-                // Throws if the service body was missing or did not deserialize.
-                return Response.ErrorCode;
+                // 0 if the service body was missing or did not deserialize.
+                return Response == null ? 0 : Response.ErrorCode;
             }
         }
 
@@ -55,7 +63,7 @@ namespace ElsaVio
         {
             get 
             { 
-                return Response.ErrorMessage; 
+                return Response == null ? InnerException.Message : Response.ErrorMessage; 
             }
         }
 

@@ -131,12 +131,13 @@ namespace ElsaVio
             // started.
             this.TokenExpirationTime = currentTime + TimeSpan.FromSeconds(this.AuthorizationInformation.ExpiresIn);
 
-            // handle event
-            if (this.tokenRefreshedEvent != null)
+            // handle event; read once, so a handler removed meanwhile does not leave it null here
+            var tokenRefreshed = this.tokenRefreshedEvent;
+            if (tokenRefreshed != null)
             {
                 // Handlers run synchronously on the refreshing thread, after the new token and
                 // expiry are stored.
-                this.tokenRefreshedEvent();
+                tokenRefreshed();
             }
         }
     }

@@ -44,27 +44,29 @@ namespace ElsaVio
         /// </summary>
         public void CheckThrottle()
         {
-            DateTime now = DateTime.Now;
-            // Times older than this fall outside the window and no longer count against the limit.
-            DateTime keepTime = now - this.TimeSpan;
-
-            // remove stale operations outside time limit
-            while (this.OperationTimes.Count > 0 && this.OperationTimes.Peek() < keepTime)
+            // Callers that share this throttler take turns: each one counts and waits in order.
+            lock (this.OperationTimes)
             {
-                this.OperationTimes.Dequeue();
-            }
+                DateTime now = DateTime.Now;
+                // Times older than this fall outside the window and no longer count against the limit.
+                DateTime keepTime = now - this.TimeSpan;
 
-            // enqueue new operation
-            this.OperationTimes.Enqueue(now);
+                // remove stale operations outside time limit
+                while (this.OperationTimes.Count > 0 && this.OperationTimes.Peek() < keepTime)
+                {
+                    this.OperationTimes.Dequeue();
+                }
 
-            // if exceeding limit, sleep until our first items falls off
-            if (this.OperationTimes.Count > this.MaxOperationCount)
-            {
-                // Sleeps until the oldest time leaves the window. For example, limit 2 in 3
-                // seconds with calls at 0s and 1s: a third call at 2s sleeps 1s. The queue is not
-                // locked, so concurrent callers must not share a throttler without outside
-                // locking.
-                Thread.Sleep((int)(this.OperationTimes.Peek() + this.TimeSpan - now).TotalMilliseconds);
+                // enqueue new operation
+                this.OperationTimes.Enqueue(now);
+
+                // if exceeding limit, sleep until our first items falls off
+                if (this.OperationTimes.Count > this.MaxOperationCount)
+                {
+                    // Sleeps until the oldest time leaves the window. For example, limit 2 in 3
+                    // seconds with calls at 0s and 1s: a third call at 2s sleeps 1s.
+                    Thread.Sleep((int)(this.OperationTimes.Peek() + this.TimeSpan - now).TotalMilliseconds);
+                }
             }
         }
     }

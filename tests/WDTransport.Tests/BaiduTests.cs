@@ -124,6 +124,23 @@ namespace WDTransport.Tests
         }
 
         [Fact]
+        public void CheckRaisesTheApiErrorWhenTheServiceAnswersNoJsonOrNothing()
+        {
+            // A page that is not JSON (the stand-in's 404 text), and no answer at all (a closed port).
+            foreach (string root in new[] { StandIn.Url + "nowhere/", "http://127.0.0.1:1/" })
+            {
+                string folder = StandIn.NewConfigFolder();
+                File.WriteAllText(Path.Combine(folder, "Baidu.config"), File.ReadAllText(Path.Combine(_account.ConfigFolder, "Baidu.config")).Replace(StandIn.Url, root));
+                var session = (ISessionAuthentication)SessionFactory.GetSession(BaiduAccount.Path, folder);
+                var e = Assert.ThrowsAny<Exception>(() => session.HasValidCredentials);
+                Assert.Equal("ElsaVio.BaiduApiException", e.GetType().FullName);
+                Assert.IsType<WebException>(e.InnerException);
+            }
+            // Points the client back at the stand-in.
+            Loaded(_account.ConfigFolder);
+        }
+
+        [Fact]
         public void ACancelledSignInIsUnauthorized()
         {
             var session = (ISessionAuthentication)SessionFactory.GetSession(BaiduAccount.Path, BaiduAccount.NewConfigFolder());
