@@ -193,6 +193,16 @@ namespace WDTransport.Tests
             Assert.Equal(data, TestFiles.Get(_session, @"put\big.bin"));
             Assert.Empty(TestFiles.Get(_session, @"put\empty.bin"));
             Assert.True(_session.Folder.File(@"put\empty.bin").Exists);
+
+            // A file that shrinks after it is opened gives the bytes it still has.
+            TestFiles.Put(_session, @"put\shrinks.bin", new byte[100]);
+            using (IStream stream = _session.Folder.File(@"put\shrinks.bin").OpenRead())
+            {
+                File.WriteAllBytes(Path.Combine(Files, "put", "shrinks.bin"), new byte[50]);
+                var read = stream.ReadAsync(new byte[100], 100, CancellationToken.None);
+                Assert.True(read.Wait(10000));
+                Assert.Equal(50, read.Result);
+            }
         }
 
         [Fact]

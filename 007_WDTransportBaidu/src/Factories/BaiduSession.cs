@@ -520,8 +520,8 @@ namespace WDTransportBaidu.Factories
 
         private void CreateBaiduApiSession(ElsaVio.DataContracts.AuthorizationInformation authorizationInformation)
         {
-            // The value is divided by 20, not 60, so the default of 95 per minute gives 4 (integer
-            // division).
+            // The API session throttles per 3 seconds, 20 of them a minute, so the value is divided
+            // by 20: the default of 95 per minute gives 4 (integer division), 80 a minute.
             int requestsPerSecond = AppSettings.RequestsPerMinute / 20;
             BaiduApiSession = new ElsaVio.Session(authorizationInformation, this.TokenExpiration, requestsPerSecond);
             BaiduApiSession.TokenRefreshedEvent += BaiduApiTokenRefreshed;
@@ -537,9 +537,8 @@ namespace WDTransportBaidu.Factories
             this.RefreshToken = (AccessToken)this.BaiduApiSession.AuthorizationInformation.RefreshToken;
             this.TokenExpiration = this.BaiduApiSession.TokenExpirationTime;
 
-            // This locks on the configuration object, not on ConfigLock, so it is not serialized
-            // with RefreshConfig or Authorize.
-            lock (this.SessionConfiguration)
+            // Under ConfigLock, as RefreshConfig and Authorize edit and save the configuration.
+            lock (ConfigLock)
             {
                 this.SetSetting("Token", this.Token.Encrypted);
 

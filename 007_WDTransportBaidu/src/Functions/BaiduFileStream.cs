@@ -47,11 +47,16 @@ namespace WDTransportBaidu.Functions
                         int bytesToCopy = (int)(lastOffset - Offset + 1);
 
                         // Loops because a single Read may return fewer bytes than asked for. If
-                        // the stream ends early, Read returns 0 and this loop never exits.
+                        // the stream ends early (the file shrank, or the connection closed), the
+                        // bytes read so far are returned.
                         while (numBytesRead < bytesToCopy)
                         {
                             int remainingBytesToCopy = bytesToCopy - numBytesRead;
                             int bytesRead = readStream.Read(buffer, numBytesRead/*offset*/, remainingBytesToCopy);
+                            if (bytesRead <= 0)
+                            {
+                                break;
+                            }
                             numBytesRead += bytesRead;
                         }
 

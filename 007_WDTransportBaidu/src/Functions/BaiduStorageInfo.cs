@@ -7,9 +7,8 @@ namespace WDTransportBaidu.Functions
         public BaiduStorageInfo(ElsaVio.DataContracts.QuotaInformation quotaInformation, string basePath)
         {
             this.TotalCapacity = quotaInformation.Quota;
-            // Both values are unsigned, so if Used were greater than Quota the subtraction would
-            // wrap around to a very large number.
-            this.FreeCapacity = quotaInformation.Quota - quotaInformation.Used;
+            // Both values are unsigned: an account using more than its quota has nothing free.
+            this.FreeCapacity = quotaInformation.Used > quotaInformation.Quota ? 0 : quotaInformation.Quota - quotaInformation.Used;
             FolderName = basePath;
         }
 
