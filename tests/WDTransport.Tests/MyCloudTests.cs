@@ -87,6 +87,10 @@ namespace WDTransport.Tests
             var again = (ISessionMyCloud)SessionFactory.GetSession(MyCloudDevice.Path, folder);
             again.Login();
             Assert.Equal(session.Url, again.Url);
+
+            // A device address by host name gives the WAN pair.
+            session.Url = new Uri("https://device.example:8443/");
+            Assert.Equal(new Uri("http://device.example:8443/"), Channel(session, "wan"));
         }
 
         private static object Channel(ISession session, string name)

@@ -52,11 +52,11 @@ namespace WDTransportMyCloud.ConnectionStates {
             return UriConnectionExtensions.URLNoConnect;
         }
         /// <summary>
-        /// Same retry as url, but the secure form returns the no-access marker.
+        /// Same retry and marker as url.
         /// </summary>
         public override Uri urlSecure(DeviceConnection connection) {
             changeState(connection, ConnectionStateDetect.sharedInstance);
-            return UriConnectionExtensions.URLNoAccess;
+            return UriConnectionExtensions.URLNoConnect;
         }
 
         public override uint debugColor {

@@ -166,7 +166,7 @@ namespace WDTransportMyCloud.Factories
                     {
                         inStream.CopyTo(memoryStream);
 
-                        string request = System.Text.Encoding.UTF8.GetString(memoryStream.GetBuffer());
+                        string request = System.Text.Encoding.UTF8.GetString(memoryStream.GetBuffer(), 0, (int)memoryStream.Length);
 
                         // Forced logging is not passed on, so the stream text appears only when
                         // Orion.IsLogging is on.
@@ -823,10 +823,12 @@ namespace WDTransportMyCloud.Factories
 
             try
             {
-                Ping pingSender = new Ping();
-                // Reaching the internet is judged by one ping. Any exception, such as ICMP being
-                // blocked, counts as unavailable.
-                result = pingSender.Send("www.google.com").Status == IPStatus.Success;
+                using (Ping pingSender = new Ping())
+                {
+                    // Reaching the internet is judged by one ping. Any exception, such as ICMP being
+                    // blocked, counts as unavailable.
+                    result = pingSender.Send("www.google.com").Status == IPStatus.Success;
+                }
             }
             catch
             {
