@@ -196,11 +196,12 @@ namespace WDTransportSamba.Functions
             if (this.Session is SambaSession)
                 additional |= Win32.FileAttributes.BackupSemantics;
 
-            // Write file with the default permissions if just to write the stream.
+            // Write file with the default permissions if just to write the stream. Without
+            // overwrite an existing file is refused and left as it is.
             if (overwrite)
                 return (SambaStream.CreateNew(this, Win32.FileAccess.ReadWrite, FileShare.ReadWrite, additional, size));
             else
-                return (SambaStream.OpenReadWrite(this, FileMode.OpenOrCreate, FileShare.ReadWrite, additional));
+                return (SambaStream.OpenReadWrite(this, FileMode.CreateNew, FileShare.ReadWrite, additional));
         }
 
         public IStream OpenWrite(bool overwrite = false)

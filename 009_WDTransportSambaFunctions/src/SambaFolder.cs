@@ -109,8 +109,9 @@ namespace WDTransportSamba.Functions
         /// <summary>Create the folder this item refers to.</summary>
         public void Create()
         {
-            // The result is not checked, so an existing folder or a failed create goes unreported.
-            Win32.CreateDirectory(this.FullName, IntPtr.Zero);
+            // An existing folder is no error (ERROR_ALREADY_EXISTS, 183); any other failure is.
+            if (!Win32.CreateDirectory(this.FullName, IntPtr.Zero) && Marshal.GetLastWin32Error() != 183)
+                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
         }
 
         #region IItem Methods and Properties

@@ -123,7 +123,7 @@ namespace WDTransportSamba.Functions
                     if (Win32.GetVolumeNameForVolumeMountPoint(drive, sb, sb.Capacity))
                         if (FullName.StartsWith(sb.ToString(), StringComparison.InvariantCultureIgnoreCase))
                         {
-                            path = FullName.Replace(sb.ToString(), drive);
+                            path = drive + FullName.Substring(sb.Length);
                             break;
                         }
                 }
@@ -219,9 +219,9 @@ namespace WDTransportSamba.Functions
             if ((creationTime != 0) || (lastAccessTime != 0) || (lastWriteTime != 0))
             {
                 // Only WriteAttributes access is asked for, so the file can be stamped while
-                // others have it open for read or write.
+                // others have it open for read or write. BackupSemantics lets a folder be opened.
                 using (SafeFileHandle h = Win32.CreateFile(this.FullName, Win32.FileAccess.WriteAttributes, FileShare.ReadWrite, IntPtr.Zero,
-                    FileMode.Open, Win32.FileAttributes.SequentialScan, IntPtr.Zero))
+                    FileMode.Open, Win32.FileAttributes.SequentialScan | Win32.FileAttributes.BackupSemantics, IntPtr.Zero))
                 {
                     if (!Win32.SetFileTime(h, ref creationTime, ref lastAccessTime, ref lastWriteTime))
                         Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
@@ -368,19 +368,14 @@ namespace WDTransportSamba.Functions
                     {
                         Marshal.Copy(value, 0, buf, value.Length);
 
-                        // An existing cache keeps its old length, so a longer new descriptor is
-                        // copied only up to that length and a shorter one throws from
-                        // Marshal.Copy.
-                        if (_accessControl == null)
-                            _accessControl = new byte[value.Length];
-
-                        Marshal.Copy(buf, _accessControl, 0, _accessControl.Length);
-
-                        // Only the DACL is written, and the cache already holds the new bytes even
-                        // if this call fails.
+                        // Only the DACL is written; the cache takes the new bytes, at their own
+                        // length, once the share has accepted them.
                         if (!Win32.SetFileSecurity(FullName, Win32.SECURITY_INFORMATION.DACL_SECURITY_INFORMATION,
                             buf))
                             Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+
+                        _accessControl = new byte[value.Length];
+                        Marshal.Copy(buf, _accessControl, 0, _accessControl.Length);
                     }
                     finally
                     {

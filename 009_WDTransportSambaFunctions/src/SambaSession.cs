@@ -96,8 +96,8 @@ namespace WDTransportSamba.Functions
 
             Identifier = identifierTokens[0];
             if (identifierTokens.Length > 1) Share = identifierTokens[1];
-            // Tokens 0 and 1 are skipped, so the combined path begins at the token after index 1.
-            if (tokens.Length >1) Path = System.IO.Path.Combine(tokens.Skip(2).ToArray());
+            // Token 0 (root and share) is skipped, so the combined path begins at the first folder.
+            if (tokens.Length >1) Path = System.IO.Path.Combine(tokens.Skip(1).ToArray());
 
             // A placeholder that setting Url replaces with the "\\?\UNC\host\" form.
             PathHelper.AbsoluteRootPath = System.IO.Path.AltDirectorySeparatorChar.ToString();

@@ -48,9 +48,10 @@ namespace WDTransportSamba.Functions
         {
             var stream = CreateFile(file, access, share, mode, attributes);
 
-            // Every mode except OpenOrCreate truncates the file to zero length after opening, so
-            // even an opened existing file loses its contents.
-            if (mode != System.IO.FileMode.OpenOrCreate && WinApi.SetFilePointerEx(stream.FileHandle, 0, IntPtr.Zero, 0))
+            // Only the overwriting modes truncate the file to zero length after opening; Open and
+            // OpenOrCreate keep an existing file's contents.
+            if ((mode == System.IO.FileMode.CreateNew || mode == System.IO.FileMode.Create || mode == System.IO.FileMode.Truncate)
+                && WinApi.SetFilePointerEx(stream.FileHandle, 0, IntPtr.Zero, 0))
             {
                 // Overwrite -> CreateNew & Create & Truncate
                 WinApi.SetEndOfFile(stream.FileHandle);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Security.AccessControl;
 using WDTransport.Extensions;
 using WDTransport.Factories;
 using WDTransport.Functions;
@@ -95,6 +96,11 @@ namespace WDTransport.Tests
             Assert.Equal(new[] { "c", "f.txt" }, items.Select(i => i.Name).OrderBy(n => n));
             Assert.Equal(3UL, items.OfType<IFile>().Single().Size);
             Assert.Equal(ItemAttributes.Directory, items.OfType<IFolder>().Single().Attributes & ItemAttributes.Directory);
+
+            // A session below the share keeps every folder of its path.
+            ISession below = SessionFactory.GetSession(@"samba:NAS\" + Path.GetFileName(_shares.Share) + @"\ls\b\", null);
+            string path = (string)below.GetType().GetProperty("Path").GetValue(below);
+            Assert.Equal(new[] { "ls", "b" }, path.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
         [Fact]
@@ -107,6 +113,9 @@ namespace WDTransport.Tests
             Assert.Equal(data, TestFiles.Get(_session, @"put\big.bin"));
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(_shares.Share, "put", "big.bin")));
             TestFiles.Put(_session, @"put\big.bin", new byte[] { 9 });
+            Assert.Equal(new byte[] { 9 }, TestFiles.Get(_session, @"put\big.bin"));
+            // Without overwrite an existing file is refused and kept.
+            Assert.ThrowsAny<IOException>(() => TestFiles.Put(_session, @"put\big.bin", new byte[] { 7 }, false));
             Assert.Equal(new byte[] { 9 }, TestFiles.Get(_session, @"put\big.bin"));
         }
 
@@ -154,12 +163,26 @@ namespace WDTransport.Tests
             file.CreationTimeUTC = created;
             file.LastWriteTimeUTC = written;
             file.Attributes = ItemAttributes.Archive | (ItemAttributes)0x2;
+            // A new descriptor of another length replaces the one read before.
+            Assert.NotEmpty(file.AccessControl);
+            var dacl = new RawSecurityDescriptor("D:(A;;FA;;;WD)(A;;FR;;;BU)");
+            var security = new byte[dacl.BinaryLength];
+            dacl.GetBinaryForm(security, 0);
+            file.AccessControl = security;
+            Assert.Equal(security, file.AccessControl);
+            IFolder folder = _session.Folder.Folder("times");
+            folder.CreationTimeUTC = created;
+            folder.LastWriteTimeUTC = written;
 
-            IItem again = SambaShares.Open(_shares.Share).Folder.Folder("times").Items().Cast<IItem>().Single();
+            ISession reopened = SambaShares.Open(_shares.Share);
+            IItem again = reopened.Folder.Folder("times").Items().Cast<IItem>().Single();
             Assert.Equal(created, again.CreationTimeUTC);
             Assert.Equal(written, again.LastWriteTimeUTC);
             Assert.Equal(ItemAttributes.Archive | (ItemAttributes)0x2, again.Attributes);
-            Assert.NotEmpty(again.AccessControl);
+            Assert.Equal(security, again.AccessControl);
+            IItem times = reopened.Folder.Items().Cast<IItem>().Single(i => i.Name == "times");
+            Assert.Equal(created, times.CreationTimeUTC);
+            Assert.Equal(written, times.LastWriteTimeUTC);
         }
     }
 }
