@@ -353,10 +353,12 @@ namespace WDAppManager
 
                 try
                 {
-                    Process loaderProcess = new Process();
-                    loaderProcess.StartInfo.FileName = browser;
-                    loaderProcess.StartInfo.Arguments = url;
-                    loaderProcess.Start();
+                    using (Process loaderProcess = new Process())
+                    {
+                        loaderProcess.StartInfo.FileName = browser;
+                        loaderProcess.StartInfo.Arguments = url;
+                        loaderProcess.Start();
+                    }
                 }
                 catch
                 {

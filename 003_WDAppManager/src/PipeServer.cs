@@ -67,10 +67,11 @@ namespace WDAppManager
             // thread is aborted.
             while (threadRunning)
             {
+                NamedPipeServerStream pipeServer = null;
                 try
                 {
                     String threadPipeName = String.Format(@"WDAppManagerMessagePipe{0}", threadId);
-                    NamedPipeServerStream pipeServer = new NamedPipeServerStream(
+                    pipeServer = new NamedPipeServerStream(
                     threadPipeName, PipeDirection.InOut, PipeManager.numThreads, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
 
                     pipeServer.WaitForConnection();
@@ -103,9 +104,15 @@ namespace WDAppManager
                 }
                 catch (SystemException e)
                 {
-                    // Errors are logged and the loop opens a new pipe; a stream left open by an
-                    // exception is not closed here.
+                    // Errors are logged and the loop opens a new pipe.
                     Log.Logger.LogError(e.Message, "WDAppManager.PipeManager.PipeWorkerFunction - while Exception", null);
+                }
+                finally
+                {
+                    // A pipe left open by an exception or an abort is closed too, so its instance
+                    // is free for the next one.
+                    if (pipeServer != null)
+                        pipeServer.Dispose();
                 }
             }
             Log.Logger.Log(String.Format(@"Thread ID:({0}) terminated", threadId), @"WDAppManager.PipeManager.PipeWorkerFunction", null);
