@@ -237,6 +237,11 @@ namespace DallaZo {
         requeue = true;
       }
       catch (Exception ex) {
+        // An error status's response comes with the exception; it is closed to free the connection.
+        var webException = ex as WebException;
+        if (webException != null && webException.Response != null) {
+          webException.Response.Close();
+        }
         // After a failure, processing continues only while fewer than 2 attempts have been made
         // since the last reset.
         if (_retries < 2) {
@@ -316,7 +321,10 @@ namespace DallaZo {
 
     protected virtual void QueueInfo(GAInfo info) {
       try {
-        _infoQueue.Enqueue(info);
+        // Callers queue while the sending callback dequeues, so both take the queue's lock.
+        lock (_infoQueue) {
+          _infoQueue.Enqueue(info);
+        }
       }
       catch (Exception ex) {
         string location = this.GetType().Name + MethodInfo.GetCurrentMethod();
@@ -327,8 +335,10 @@ namespace DallaZo {
    protected virtual GAInfo DequeueInfo() {
      GAInfo info = null;
      try {
-       if (_infoQueue.Count > 0) {
-         info = _infoQueue.Dequeue();
+       lock (_infoQueue) {
+         if (_infoQueue.Count > 0) {
+           info = _infoQueue.Dequeue();
+         }
        }
      }
      catch (Exception ex) {
@@ -511,7 +521,7 @@ namespace DallaZo {
 		  try {
 		    Monitor.Enter(memStream);
             inStream.CopyTo(memStream);
-            var collectedStream = Encoding.UTF8.GetString(memStream.GetBuffer());
+            var collectedStream = Encoding.UTF8.GetString(memStream.GetBuffer(), 0, (int)memStream.Length);
             LogString(collectedStream, location);
 		  }
 		  catch {
