@@ -38,7 +38,7 @@ namespace ElsaVio
                     }
                     catch (SerializationException)
                     {
-                        this.Response = null;
+                        // Not JSON: Response stays null.
                     }
                 }
             }
