@@ -527,7 +527,7 @@ namespace WDTransport.Extensions
         /// </summary>
         private static Exception FromURTError(this Exception e, int sCode)
         {
-            switch (unchecked((int)sCode))
+            switch (sCode)
             {
                 case COR_E_TIMEOUT:
                     return new TimeoutException(e);
@@ -586,16 +586,16 @@ namespace WDTransport.Extensions
             int hr = Marshal.GetHRForException(baseException);
             // Takes 13 bits of facility. For example, 0x80070005 gives facility 7 (Win32) and code
             // 5, which becomes AccessDeniedException.
-            int code = (hr >> 16) & 0x1fff;
-            int errorCode = (int)(hr & 0xffff);
-            switch (code)
+            int facility = (hr >> 16) & 0x1fff;
+            int errorCode = hr & 0xffff;
+            switch (facility)
             {
                 case FACILITY_WIN32:
                     return baseException.FromWin32Error(errorCode);
                 case FACILITY_URT:
                     return baseException.FromURTError(errorCode);
             }
-            if (code == FACILITY_HTTP)
+            if (facility == FACILITY_HTTP)
                 return baseException.FromHttpStatus((HttpStatusCode)errorCode);
 
             // When no mapping applies, the innermost exception is returned as it is, not the

@@ -128,8 +128,8 @@ namespace WDTransport.Factories
                     if (factory.Metadata.ContainsKey("TransportType"))
                     {
                         var supportedTransportType = (string)factory.Metadata["TransportType"];
-                        var exheResolver = new Regex(supportedTransportType);
-                        if (exheResolver.IsMatch(path))
+                        var regex = new Regex(supportedTransportType);
+                        if (regex.IsMatch(path))
                         {
                             ISession session = factory.Value.CreateSession(path, configPath);
                             CheckIfCloudSession(factory, session);
@@ -174,9 +174,9 @@ namespace WDTransport.Factories
         {
             if (factory.Metadata.ContainsKey("IsCloudDevice"))
             {
-                string isCloudDeviceStirng = (string)factory.Metadata["IsCloudDevice"].ToString();
+                string isCloudDeviceString = factory.Metadata["IsCloudDevice"].ToString();
 
-                bool result = Boolean.Parse(isCloudDeviceStirng);
+                bool result = Boolean.Parse(isCloudDeviceString);
 
                 if (result)
                 {
