@@ -29,8 +29,8 @@ namespace WDTransportDropbox.Factories
         public DropboxSession() : base()
         {
             UseSnapshot = false;
-            this.ApplicationKey = WDTransportDropbox.Functions.DropboxAPI.ConfigFile.AppSettings.Settings["ApplicationKey"].Value.ToString().ConvertToSecureString();
-            this.ApplicationSecret = WDTransportDropbox.Functions.DropboxAPI.ConfigFile.AppSettings.Settings["ApplicationSecret"].Value.ToString().ConvertToSecureString();
+            this.ApplicationKey = DropboxAPI.ConfigFile.AppSettings.Settings["ApplicationKey"].Value.ConvertToSecureString();
+            this.ApplicationSecret = DropboxAPI.ConfigFile.AppSettings.Settings["ApplicationSecret"].Value.ConvertToSecureString();
             _pathHelper = new DropboxPath();
         }
         #endregion
@@ -60,7 +60,7 @@ namespace WDTransportDropbox.Factories
         {
             get
             {
-                return _pathHelper as IPath;
+                return _pathHelper;
             }
         }
 
@@ -161,7 +161,7 @@ namespace WDTransportDropbox.Factories
             throw new NotSupportedException();
         }
 
-        public new IFolder Folder
+        public IFolder Folder
         {
             get { return RootFolder; }
         }
@@ -287,7 +287,7 @@ namespace WDTransportDropbox.Factories
         {
             // DisplayName is written and saved only when the key is absent, so a stored name is
             // never overwritten by later account lookups.
-            KeyValueConfigurationElement elem = ((System.Configuration.Configuration)(this.SessionConfiguration)).AppSettings.Settings["DisplayName"];
+            KeyValueConfigurationElement elem = this.SessionConfiguration.AppSettings.Settings["DisplayName"];
             if (elem == null)
             {
                 if (this.SessionConfiguration.AppSettings.Settings["DisplayName"] == null)

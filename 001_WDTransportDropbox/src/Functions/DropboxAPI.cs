@@ -311,7 +311,7 @@ namespace WDTransportDropbox.Functions
 				{
 					try
 					{
-						_retryCount = Convert.ToUInt64(ConfigFile.AppSettings.Settings["RetryCount"].Value.ToString());
+						_retryCount = Convert.ToUInt64(ConfigFile.AppSettings.Settings["RetryCount"].Value);
 					}
 					catch
 					{
@@ -332,12 +332,12 @@ namespace WDTransportDropbox.Functions
 		{
 			get
 			{
-				if (!_sleepTime.HasValue || !_sleepTime.HasValue)
+				if (!_sleepTime.HasValue)
 				{
 					ulong s = 0;
 					try
 					{
-						s = Convert.ToUInt64(ConfigFile.AppSettings.Settings["SleepTime"].Value.ToString());
+						s = Convert.ToUInt64(ConfigFile.AppSettings.Settings["SleepTime"].Value);
 					}
 					catch
 					{
@@ -365,7 +365,7 @@ namespace WDTransportDropbox.Functions
 				{
 					try
 					{
-						_uploadRetryCount = Convert.ToUInt64(ConfigFile.AppSettings.Settings["UploadRetryCount"].Value.ToString());
+						_uploadRetryCount = Convert.ToUInt64(ConfigFile.AppSettings.Settings["UploadRetryCount"].Value);
 					}
 					catch
 					{
@@ -386,12 +386,12 @@ namespace WDTransportDropbox.Functions
 		{
 			get
 			{
-				if (!_uploadSleepTime.HasValue || !_uploadSleepTime.HasValue)
+				if (!_uploadSleepTime.HasValue)
 				{
 					ulong s = 0;
 					try
 					{
-						s = Convert.ToUInt64(ConfigFile.AppSettings.Settings["UploadSleepTime"].Value.ToString());
+						s = Convert.ToUInt64(ConfigFile.AppSettings.Settings["UploadSleepTime"].Value);
 					}
 					catch
 					{
@@ -658,7 +658,7 @@ namespace WDTransportDropbox.Functions
 				{
 					current += '/' + token;
 				}
-				EnsureFolderExists(session, current.ToString());
+				EnsureFolderExists(session, current);
 			}
 		}
 		/// <summary>
@@ -856,8 +856,7 @@ namespace WDTransportDropbox.Functions
 		public static string SendRequestGetResponseString(ISession session, string url, string method,
 			HttpStatusCode[] ignoreCodes)
 		{
-			Uri tmpUri = GetUri(url);
-			return _httpHelper.SendRequestGetResponseString(session, tmpUri, method, ignoreCodes);
+			return _httpHelper.SendRequestGetResponseString(session, GetUri(url), method, ignoreCodes);
 		}
 		/// <summary>
 		/// Async/ Task request
@@ -865,25 +864,21 @@ namespace WDTransportDropbox.Functions
 		protected static Func<ISession, string, string, HttpStatusCode[], string> asyncSendRequestGetResponse =
 			delegate(ISession session, string url, string method, HttpStatusCode[] ignoreCodes)
 		{
-			Uri tmpUri = GetUri(url);
-			return _httpHelper.SendRequestGetResponseString(session, tmpUri, method, ignoreCodes);
+			return _httpHelper.SendRequestGetResponseString(session, GetUri(url), method, ignoreCodes);
 		};
 
 		public static Stream SendRequestGetResponseStream(ISession session, string url, string method, HttpStatusCode[] ignoreCodes)
 		{
-			Uri tmpUri = GetUri(url);
-			return _httpHelper.SendRequestGetResponseStream(session, tmpUri, method, ignoreCodes);
+			return _httpHelper.SendRequestGetResponseStream(session, GetUri(url), method, ignoreCodes);
 		}
 
 		public static Object SendRequestGetResponseObject(ISession session, string url, string method, Type type, HttpStatusCode[] ignoreCodes)
 		{
-			Uri tmpUri = GetUri(url);
-			return _httpHelper.SendRequestGetResponseObject(session, tmpUri, method, type, ignoreCodes);
+			return _httpHelper.SendRequestGetResponseObject(session, GetUri(url), method, type, ignoreCodes);
 		}
 		public static Object SendRequestGetResponseJsonObject(ISession session, string url, string method, Type type, HttpStatusCode[] ignoreCodes)
 		{
-			Uri tmpUri = GetUri(url);
-			return _httpHelper.SendRequestGetResponseJsonObject(session, tmpUri, method, type, ignoreCodes);
+			return _httpHelper.SendRequestGetResponseJsonObject(session, GetUri(url), method, type, ignoreCodes);
 		}
 		/// <summary>
 		/// Creates a web request object.
@@ -894,8 +889,7 @@ namespace WDTransportDropbox.Functions
 		/// <returns></returns>
 		public static HttpWebRequest GetRequest(ISession session, string url, string method)
 		{
-			Uri tmpUri = GetUri(url);
-			return _httpHelper.GetRequest(session, tmpUri, method);
+			return _httpHelper.GetRequest(session, GetUri(url), method);
 		}
 		/// <summary>
 		/// Gets response content as string.
@@ -956,7 +950,7 @@ namespace WDTransportDropbox.Functions
 			{
 				return retVal; 
 			}
-			MemoryStream outStream = new MemoryStream();;
+			MemoryStream outStream = new MemoryStream();
 			try
 			{
 				Monitor.Enter(outStream);
