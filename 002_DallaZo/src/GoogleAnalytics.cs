@@ -438,8 +438,7 @@ namespace DallaZo {
     }
 
     public virtual void AppVersion(string appName, Version version) {
-      string v = version.ToString();
-      AppVersion(appName, v);
+      AppVersion(appName, version.ToString());
     }
 
     public virtual void FirmwareVersion(string deviceType, string version) {
@@ -447,8 +446,7 @@ namespace DallaZo {
     }
 
     public virtual void FirmwareVersion(string deviceType, Version version) {
-      string v = version.ToString();
-      FirmwareVersion(deviceType, v);
+      FirmwareVersion(deviceType, version.ToString());
     }
 
     /// <summary>
