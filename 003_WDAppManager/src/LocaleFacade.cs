@@ -26,25 +26,25 @@ namespace WDAppManager
                 {
                     // Looks in the common locale folder first, then a Locale folder beside the
                     // executable, then a Plugin\Locale folder two levels up.
-                    string assemblyPath = Path.Combine(LocaleMgr.CommonLocaleFolder, settingKey);
-                    if (!File.Exists(assemblyPath))
+                    string localeFilePath = Path.Combine(LocaleMgr.CommonLocaleFolder, settingKey);
+                    if (!File.Exists(localeFilePath))
                     {
                         string pluginDir = LocaleMgr.GetExecutableDirectory();
                         // Removes the six-character "file:\" prefix so the result can be combined
                         // as a plain path.
                         if (pluginDir.StartsWith(@"file:\"))
                             pluginDir = pluginDir.Substring(6);
-                        assemblyPath = Path.Combine(pluginDir, "Locale", Path.GetFileName(settingKey));
-                        if (!File.Exists(assemblyPath))
-                            assemblyPath = Path.Combine(pluginDir, @"..\..\Plugin\Locale", Path.GetFileName(settingKey));
+                        localeFilePath = Path.Combine(pluginDir, "Locale", Path.GetFileName(settingKey));
+                        if (!File.Exists(localeFilePath))
+                            localeFilePath = Path.Combine(pluginDir, @"..\..\Plugin\Locale", Path.GetFileName(settingKey));
                     }
                     string appName = settings[settingKey];
                     // These are static settings on LocaleMgr, so after the loop they hold the
                     // values of the last key processed.
                     LocaleMgr.AppName = appName;
-                    LocaleMgr.LocaleFolder = Path.GetDirectoryName(assemblyPath);
-                    LocaleMgr.LocaleFile = Path.GetFileName(assemblyPath);
-                    LocaleMgr.AddLocaleFromXmlFile(assemblyPath, appName);
+                    LocaleMgr.LocaleFolder = Path.GetDirectoryName(localeFilePath);
+                    LocaleMgr.LocaleFile = Path.GetFileName(localeFilePath);
+                    LocaleMgr.AddLocaleFromXmlFile(localeFilePath, appName);
                 }
                 catch (Exception ex)
                 {

@@ -26,7 +26,7 @@ namespace WDAppManager
             else if (item is IMenuStatus)
             {
                 IPropertyBag propertyBag = item as IPropertyBag;
-                if (ShowChildrenInExpadedView(propertyBag, "ShowChildrenInExpandedView", bool.TrueString))
+                if (ShowChildrenInExpandedView(propertyBag, "ShowChildrenInExpandedView", bool.TrueString))
                 {
                     // If no expander style is set, the item falls back to the plain status style.
                     if (MenuExpanderChildrenItemStyle != null)
@@ -40,7 +40,7 @@ namespace WDAppManager
             }
         }
 
-        public bool ShowChildrenInExpadedView(IPropertyBag properties, string propertyKeyName, string expectedValue)
+        public bool ShowChildrenInExpandedView(IPropertyBag properties, string propertyKeyName, string expectedValue)
         {
             string value = null;
 

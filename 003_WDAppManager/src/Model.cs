@@ -205,7 +205,7 @@ namespace WDAppManager
                         Log.Logger.Log("Command line argument: " + arg, "WDAppManager.Model.ProcessCommandLine");
                         // An argument triggers every plugin whose LaunchCommandArgument matches it
                         // exactly. The first argument is the executable path.
-                        var activeApp = (plugins.FirstOrDefault(x => String.Equals(arg, x.LaunchCommandArgument)));
+                        var activeApp = plugins.FirstOrDefault(x => String.Equals(arg, x.LaunchCommandArgument));
                         if (activeApp != null)
                         {
                             try
@@ -301,8 +301,8 @@ namespace WDAppManager
                 {
                     if (string.IsNullOrEmpty(_pluginsPath))
                     {
-                        Assembly f_assembly = Assembly.GetExecutingAssembly();
-                        _pluginsPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(f_assembly.Location),"Plugins");
+                        Assembly executingAssembly = Assembly.GetExecutingAssembly();
+                        _pluginsPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(executingAssembly.Location),"Plugins");
                     }
                     return _pluginsPath;
                 }

@@ -70,7 +70,7 @@ namespace WDAppManager
             // handler between the read and the write.
             add
             {
-                EventHandler<NotificationBallonTipEventViewModelArgs> handler = this.NotificationBallonTipEventHandler; ;
+                EventHandler<NotificationBallonTipEventViewModelArgs> handler = this.NotificationBallonTipEventHandler;
                 EventHandler<NotificationBallonTipEventViewModelArgs> oldHandler;
                 do
                 {

@@ -70,11 +70,11 @@ namespace WDAppManager
         {
             WaitCallback logNotification = (object state) =>
             {
-                NotifyHandler tmp = null;
+                NotifyHandler callback = null;
                 // Reads the shared callback once into a local, so the check and the call use the
                 // same delegate.
-                Interlocked.Exchange(ref tmp, _callback);
-                if (null != tmp) tmp(state as IWDNotification);
+                Interlocked.Exchange(ref callback, _callback);
+                if (null != callback) callback(state as IWDNotification);
             };
             // Runs the callback on the thread pool, so the caller never waits on it.
             ThreadPool.QueueUserWorkItem(logNotification, notification);
