@@ -147,7 +147,7 @@ namespace ObsaVio.BackupBA
                 if (Model.Command.Display >= Display.Passive)
                 {
                     // Blocks until detection has signalled completion, so the page choice below
-                    // can rely on the detection-driven Model values such as _gInstalled, Downgrade
+                    // can rely on the detection-driven Model values such as IsInstalled, Downgrade
                     // and Upgrade.
                     Model.DetectCompleteEvent.WaitOne();
                     
@@ -183,7 +183,7 @@ namespace ObsaVio.BackupBA
                         Model.Result = ErrorOldWinVersion;
                         return;
                     }
-                    else if (Model.Command.Action == LaunchAction.Uninstall || Model._gInstalled == true)
+                    else if (Model.Command.Action == LaunchAction.Uninstall || Model.IsInstalled == true)
                     {
                         rootViewModel.CurrentPage = new UninstallViewModel(Model, rootViewModel);
                     }
@@ -213,10 +213,10 @@ namespace ObsaVio.BackupBA
                 // detect or planning fails.
                 Dispatcher.Run();
             }
-            catch (Exception updateErr)
+            catch (Exception ex)
             {
-                Engine.Log(LogLevel.Error, updateErr.ToString());
-                setupError = updateErr.HResult;
+                Engine.Log(LogLevel.Error, ex.ToString());
+                setupError = ex.HResult;
             }
             finally
             {

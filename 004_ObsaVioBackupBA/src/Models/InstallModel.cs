@@ -77,7 +77,7 @@ namespace ObsaVio.BackupBA.Models
         /// </summary>
         public bool IsEULAAccepted { get; set; }
 
-        public bool _gInstalled;
+        public bool IsInstalled;
 
         internal EventWaitHandle BackupInstallerShutdownEvent;
 
@@ -251,7 +251,7 @@ namespace ObsaVio.BackupBA.Models
             ParseCommandLine();
 
             bool installed;
-            _gInstalled = Convert.ToBoolean(Engine.NumericVariables["WixBundleInstalled"]);
+            IsInstalled = Convert.ToBoolean(Engine.NumericVariables["WixBundleInstalled"]);
 
             Engine.Log(LogLevel.Verbose, "DALMEVIA DetectComplete, Command.Action = " + Command.Action.ToString());
 
@@ -517,7 +517,7 @@ namespace ObsaVio.BackupBA.Models
             {
                 String AppManName = "WDAppManager";
 
-                Process[] isAppmanProcess = Process.GetProcessesByName(AppManName);
+                Process[] appManProcesses = Process.GetProcessesByName(AppManName);
                 ProcessStartInfo appMgrStartInfo = null;
 
                 string programfilesdir;
@@ -528,7 +528,7 @@ namespace ObsaVio.BackupBA.Models
 
                 string appmgrfilename = @"\obsavio\wd app manager\wdappmanager.exe";
 
-                if ((isAppmanProcess == null) || (isAppmanProcess.Count() < 1))
+                if ((appManProcesses == null) || (appManProcesses.Count() < 1))
                 {
                     if (File.Exists(programfilesdir + appmgrfilename))
                     {
@@ -538,7 +538,7 @@ namespace ObsaVio.BackupBA.Models
                         // Waits five seconds before launching; the process is started only when
                         // none named WDAppManager is running and the file exists.
                         Thread.Sleep(5000);
-                        Process appManProcess_Proces = Process.Start(appMgrStartInfo);
+                        Process.Start(appMgrStartInfo);
                     }
                 }
             }

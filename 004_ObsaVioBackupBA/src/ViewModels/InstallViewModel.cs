@@ -342,7 +342,7 @@ namespace ObsaVio.BackupBA.ViewModels
 
             // Silent or passive runs, an already-installed bundle and a downgrade all end here
             // without a finish page.
-            if ((Command.Display != Display.Full) || (Model._gInstalled == true) || (Model.Downgrade == true))
+            if ((Command.Display != Display.Full) || (Model.IsInstalled == true) || (Model.Downgrade == true))
             {
                 Model.Shutdown();
             }
