@@ -31,9 +31,7 @@ namespace ElsaVio
             restCaller.QueryParameters["code"] = authorizationCode;
             restCaller.QueryParameters["redirect_uri"] = "oob";
 
-	        var result = restCaller.GetRequest(typeof (AuthorizationInformation)) as AuthorizationInformation;
-
-            return result;
+	        return restCaller.GetRequest(typeof (AuthorizationInformation)) as AuthorizationInformation;
         }
 
         /// <summary>
@@ -48,9 +46,7 @@ namespace ElsaVio
             restCaller.QueryParameters["refresh_token"] = authorizationInformation.RefreshToken;
             restCaller.QueryParameters["scope"] = authorizationInformation.Scope;
 
-	        var result = restCaller.GetRequest(typeof (AuthorizationInformation)) as AuthorizationInformation;
-			
-			return result;
+	        return restCaller.GetRequest(typeof (AuthorizationInformation)) as AuthorizationInformation;
         }
 
 		/// <summary>

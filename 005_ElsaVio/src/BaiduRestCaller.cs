@@ -67,15 +67,13 @@ namespace ElsaVio
         public Stream GetRequest()
         {
             HttpWebRequest request = CreateRequest();
-            Stream result = GetResponseStream(request);
-            return result;
+            return GetResponseStream(request);
         }
 
         public object GetRequest(Type returnType)
         {
             HttpWebRequest request = CreateRequest();
-            object result = GetJsonResponse(request, returnType);
-            return result;
+            return GetJsonResponse(request, returnType);
         }
 
         public void PutRequest()
@@ -89,8 +87,7 @@ namespace ElsaVio
         public object PutRequest(Type returnType)
         {
             HttpWebRequest request = CreatePutRequest();
-            object result = GetJsonResponse(request, returnType);
-            return result;
+            return GetJsonResponse(request, returnType);
         }
 
         public void PostRequest()
@@ -103,8 +100,7 @@ namespace ElsaVio
         public object PostRequest(Type returnType)
         {
             HttpWebRequest request = CreatePostRequest();
-            object result = GetJsonResponse(request, returnType);
-            return result;
+            return GetJsonResponse(request, returnType);
         }
 
         /// <summary>
@@ -145,8 +141,7 @@ namespace ElsaVio
             string queryParameters = GetQueryParameters();
             // The result has the form ApiUrl/Operation?query, e.g.
             // ".../pcs/file?method=meta&path=%2Fa".
-            string uriString = string.Format("{0}/{1}?{2}", ApiUrl, Operation, queryParameters);
-            return uriString;
+            return string.Format("{0}/{1}?{2}", ApiUrl, Operation, queryParameters);
         }
 
         protected HttpWebRequest CreatePutRequest()
@@ -163,7 +158,6 @@ namespace ElsaVio
             HttpWebRequest request = CreateRequest();
             request.Method = "POST";
             request.Accept = "*/*";
-            request.ContentType = "application/x-www-form-urlencoded";
             request.ContentType = "";
             WriteBodyToRequestStream(request);
             return request;
@@ -201,8 +195,7 @@ namespace ElsaVio
 					Throttler.CheckThrottle();
 
                 WebResponse webResponse = request.GetResponse();
-                Stream stream = webResponse.GetResponseStream();
-                return stream;
+                return webResponse.GetResponseStream();
             }
             catch (WebException exception)
             {
@@ -216,16 +209,14 @@ namespace ElsaVio
         {
             using (Stream stream = GetResponseStream(request))
             {
-                object result = DeserializeJsonData(stream, returnType);
-                return result;
+                return DeserializeJsonData(stream, returnType);
             }
         }
 
         protected static object DeserializeJsonData(Stream stream, Type returnType)
         {
             var serializer = new DataContractJsonSerializer(returnType);
-            object result = serializer.ReadObject(stream);
-            return result;
+            return serializer.ReadObject(stream);
         }
 
         protected string GetParameters(NameValueCollection parameters)
@@ -236,14 +227,12 @@ namespace ElsaVio
                                 from value in parameters.GetValues(key)
                                 select(key + "=" + HttpUtility.UrlEncode(value));
             string[] parameterListArray = parameterList.ToArray();
-            string result = string.Join("&", parameterListArray);
-            return result;
+            return string.Join("&", parameterListArray);
         }
 
         protected string GetQueryParameters()
         {
-            string result = GetParameters(QueryParameters);
-            return result;
+            return GetParameters(QueryParameters);
         }
     }
 }

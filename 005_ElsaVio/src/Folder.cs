@@ -31,8 +31,7 @@ namespace ElsaVio
 		{
 			BaiduRestCaller restCaller = CreateRestCaller("list");
 			restCaller.QueryParameters.Add("path", path);
-            MetaDataList result = restCaller.GetRequest(typeof(MetaDataList)) as MetaDataList;
-            return result;
+            return restCaller.GetRequest(typeof(MetaDataList)) as MetaDataList;
 		}
     }
 }

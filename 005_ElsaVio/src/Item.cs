@@ -69,8 +69,7 @@ namespace ElsaVio
         /// </summary>
         protected BaiduRestCaller CreateRestCaller(string methodName)
         {
-            BaiduRestCaller result = CreateRestCaller("file", methodName);
-            return result;
+            return CreateRestCaller("file", methodName);
         }
 
         protected BaiduRestCaller CreateRestCallerWithApiUrl(string methodName, string apiUrl)

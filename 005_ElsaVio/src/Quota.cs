@@ -30,9 +30,7 @@ namespace ElsaVio
             BaiduRestCaller caller = CreateRestCaller("quota", "info");
             // The "as" cast yields null if the reply does not deserialize to QuotaInformation, so
             // callers must handle a null result.
-            QuotaInformation response = caller.GetRequest(typeof(QuotaInformation)) as QuotaInformation;
-
-            return response;
+            return caller.GetRequest(typeof(QuotaInformation)) as QuotaInformation;
         }
     }
 }

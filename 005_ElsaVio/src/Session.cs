@@ -112,8 +112,7 @@ namespace ElsaVio
         /// <returns>configured BaiduRestCaller</returns>
         public virtual BaiduRestCaller CreateRestCaller()
         {
-            BaiduRestCaller caller = new BaiduRestCaller(this.Throttler);
-            return caller;
+            return new BaiduRestCaller(this.Throttler);
         }
 
         /// <summary>

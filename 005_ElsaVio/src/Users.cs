@@ -32,8 +32,7 @@ namespace ElsaVio
             // User details live under the passport path, not the default API base, so the URL is
             // overridden after the caller is created.
             caller.ApiUrl = BaiduRestCaller.UsersUrl;
-            UserInformation response = caller.GetRequest(typeof(UserInformation)) as UserInformation;
-            return response;
+            return caller.GetRequest(typeof(UserInformation)) as UserInformation;
         }
     }
 }
