@@ -193,9 +193,7 @@ namespace WDTransportBaidu.Factories
 
         public IJournal CreateJournal()
         {
-            IJournal journal = new BaiduJournal(this);
-
-            return journal;
+            return new BaiduJournal(this);
         }
 
         public void Dispose()
@@ -207,8 +205,7 @@ namespace WDTransportBaidu.Factories
         {
             get
             {
-                bool validCredentials = GetHasValidCredentials();
-                return validCredentials;
+                return GetHasValidCredentials();
             }
         }
 
@@ -238,7 +235,7 @@ namespace WDTransportBaidu.Factories
 
             // BasePath is rebuilt from the scheme of the root folder's transport path and the
             // current display name.
-            string[] tokens = ((IItem)RootFolder).TransportPath.Split(new char[] { ':', '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] tokens = RootFolder.TransportPath.Split(new char[] { ':', '\\' }, StringSplitOptions.RemoveEmptyEntries);
             BasePath = tokens[0] + ':' + FriendlyName + '\\';
             StringBuilder sb = new StringBuilder(BasePath);
             for (int i = 3; i < tokens.Length; i++)
@@ -265,8 +262,7 @@ namespace WDTransportBaidu.Factories
         public Task<bool> HasValidCredentialsTask()
         {
             // Runs the credential check, including its network calls, on a thread-pool task.
-            Task<bool> sessionTask = Task.Factory.StartNew(() => this.GetHasValidCredentials());
-            return sessionTask;
+            return Task.Factory.StartNew(() => this.GetHasValidCredentials());
         }
 
         protected void SetStorageInfo()
@@ -413,15 +409,12 @@ namespace WDTransportBaidu.Factories
         public string[] Tokenize(string path)
         {
             var tokens = this.PathHelper.Tokenize(path);
-            var trimmedTokens = tokens.Select((t) => { return t.Trim(new char[] { '\\', '/' }); }).ToArray();
-
-            return trimmedTokens;
+            return tokens.Select((t) => { return t.Trim(new char[] { '\\', '/' }); }).ToArray();
         }
 
         public bool IsPathRooted(string path)
         {
-            bool isRooted = this.PathHelper.IsRooted(path);
-            return isRooted;
+            return this.PathHelper.IsRooted(path);
         }
 
         /// <summary>
@@ -522,8 +515,8 @@ namespace WDTransportBaidu.Factories
         {
             // The API session throttles per 3 seconds, 20 of them a minute, so the value is divided
             // by 20: the default of 95 per minute gives 4 (integer division), 80 a minute.
-            int requestsPerSecond = AppSettings.RequestsPerMinute / 20;
-            BaiduApiSession = new ElsaVio.Session(authorizationInformation, this.TokenExpiration, requestsPerSecond);
+            int requestsPer3Seconds = AppSettings.RequestsPerMinute / 20;
+            BaiduApiSession = new ElsaVio.Session(authorizationInformation, this.TokenExpiration, requestsPer3Seconds);
             BaiduApiSession.TokenRefreshedEvent += BaiduApiTokenRefreshed;
         }
 

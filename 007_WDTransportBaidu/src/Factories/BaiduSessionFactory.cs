@@ -15,8 +15,7 @@ namespace WDTransportBaidu.Factories
 
         public ISession CreateSession(string basePath, string configPath)
         {            
-            ISession session = new BaiduSession(basePath, configPath);
-            return session;
+            return new BaiduSession(basePath, configPath);
         }
 
         #endregion

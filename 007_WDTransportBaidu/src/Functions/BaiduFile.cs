@@ -99,8 +99,7 @@ namespace WDTransportBaidu.Functions
         {
             get
             {
-                var ext = Path.GetExtension(Name);
-                return ext;
+                return Path.GetExtension(Name);
             }
         }
 
@@ -192,8 +191,7 @@ namespace WDTransportBaidu.Functions
         public Task CopyAsync(WDTransport.Functions.IItem notifyItem, WDTransport.Functions.IStream sourceStream, CancellationToken cancellationToken, bool overwrite = false, WDTransport.Functions.FileCopyProgressDelegate<WDTransport.Functions.IItem, ulong, ulong> notify = null)
         {
             // Runs on a thread pool thread; exceptions surface only through the returned task.
-            var task = System.Threading.Tasks.Task.Factory.StartNew(() => Copy(notifyItem, sourceStream, cancellationToken, overwrite, notify));
-            return task;
+            return System.Threading.Tasks.Task.Factory.StartNew(() => Copy(notifyItem, sourceStream, cancellationToken, overwrite, notify));
         }
 
         /// <summary>
@@ -235,8 +233,7 @@ namespace WDTransportBaidu.Functions
         {
             // The token is not passed to StartNew, so it only takes effect once the copy has
             // started.
-            var task = System.Threading.Tasks.Task.Factory.StartNew(() => Copy(source, cancellationToken, overwrite, notify));
-            return task;
+            return System.Threading.Tasks.Task.Factory.StartNew(() => Copy(source, cancellationToken, overwrite, notify));
         }
 
         /// <summary>

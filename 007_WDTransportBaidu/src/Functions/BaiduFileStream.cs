@@ -67,14 +67,12 @@ namespace WDTransportBaidu.Functions
                 }
                 return numBytesRead;
             };
-            Task<int> t = Task.Factory.StartNew(() => asyncRead(), cancellationToken);
-            return t;
+            return Task.Factory.StartNew(() => asyncRead(), cancellationToken);
         }
 
         public override Task<int> WriteAsync(byte[] buffer, int count, CancellationToken cancellationToken, DateTime? lastModified = null)
         {
-            Task<int> t = Task.Factory.StartNew(() => Write(buffer, count, null), cancellationToken);
-            return t;
+            return Task.Factory.StartNew(() => Write(buffer, count, null), cancellationToken);
         }
 
         /// <summary>

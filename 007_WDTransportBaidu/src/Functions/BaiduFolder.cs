@@ -180,8 +180,7 @@ namespace WDTransportBaidu.Functions
         /// <returns>A new IFolder instance.</returns>
         public WDTransport.Functions.IFolder Folder(string name)
         {
-            BaiduFolder baiduFolder = new BaiduFolder(this, name);
-            return baiduFolder;
+            return new BaiduFolder(this, name);
         }
 
         /// <summary>
@@ -193,8 +192,7 @@ namespace WDTransportBaidu.Functions
         /// <returns>The matching items.</returns>
         public WDTransport.Functions.IItems<WDTransport.Functions.IItem> Items(WDTransport.Functions.FilterBy by = WDTransport.Functions.FilterBy.FilesFolders, string find = "*")
         {
-            WDTransport.Functions.IItems<WDTransport.Functions.IItem> items = new BaiduItems(this, by, find);
-            return items;
+            return new BaiduItems(this, by, find);
         }
 
         /// <summary>

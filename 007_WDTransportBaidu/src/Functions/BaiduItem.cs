@@ -196,8 +196,7 @@ namespace WDTransportBaidu.Functions
         {
             // Throws NullReferenceException if the session's path helper is not a BaiduPath.
             BaiduPath baiduPath = PathHelper as BaiduPath;
-            string apiPath = baiduPath.GetApiPath(path);
-            return apiPath;
+            return baiduPath.GetApiPath(path);
         }
 
         /// <summary>
@@ -207,8 +206,7 @@ namespace WDTransportBaidu.Functions
         {
             get
             {
-                string apiPath = GetApiPath(TransportPath);
-                return apiPath;
+                return GetApiPath(TransportPath);
             }
         }
 

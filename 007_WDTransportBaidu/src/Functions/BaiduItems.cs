@@ -70,9 +70,7 @@ namespace WDTransportBaidu.Functions
 
         protected override IItem CreateFileItem(string name, ulong size)
         {
-            IFile item = new BaiduFile(this.BaiduFolder, name, size);
-
-            return item;
+            return new BaiduFile(this.BaiduFolder, name, size);
         }
 
         protected override void Dispose(bool isDisposing)

@@ -9,7 +9,7 @@ namespace WDTransportBaidu.Functions
     /// </summary>
     public class BaiduPath : BasePath
     {
-        #region Regular Expresions
+        #region Regular Expressions
         /// <summary>
         /// A path counts as rooted when it starts with "baidu:" followed by some name and a
         /// separator, or when it is an http or https URL.
@@ -21,7 +21,7 @@ namespace WDTransportBaidu.Functions
         private static Regex replaceAbstractRootExpression = new Regex(@"(?i)(^(.*?)[\\/])", RegexOptions.Compiled);
         private static Regex abstractRootExpression = new Regex(@"(?i)(^baidu:.+?[\\/])", RegexOptions.Compiled);
 
-        #endregion Regular Expresions
+        #endregion Regular Expressions
 
         public BaiduPath()
         {
@@ -77,21 +77,18 @@ namespace WDTransportBaidu.Functions
 
         internal string GetApiPath(string path)
         {
-            string apiPath = this.GetFriendlyPath(path);
-            return apiPath;
+            return this.GetFriendlyPath(path);
         }
 
         public override bool IsRooted(string path)
         {
             string stringWindowsPath = path.Replace("\\", "/");
-            bool isRooted = base.IsRooted(stringWindowsPath);
-            return isRooted;
+            return base.IsRooted(stringWindowsPath);
         }
 
         public static string SetEndingSlash(string path)
         {
-            string folderPrefix = (path.EndsWith(@"\")) ? path : path + @"\";
-            return folderPrefix;
+            return (path.EndsWith(@"\")) ? path : path + @"\";
         }
 
         /// <summary>
