@@ -133,8 +133,8 @@ namespace WDTransportMyCloud.Factories
             {
                 // NUL characters are stripped only from the local log copy. Orion receives the
                 // message unchanged.
-                string message2 = string.Format(@"{0}{1}", string.IsNullOrEmpty(message) ? string.Empty : message.Replace("\0", string.Empty), string.IsNullOrEmpty(location) ? string.Empty : " Location=" + location);
-                Log.LogMessage(message2);
+                string logMessage = string.Format(@"{0}{1}", string.IsNullOrEmpty(message) ? string.Empty : message.Replace("\0", string.Empty), string.IsNullOrEmpty(location) ? string.Empty : " Location=" + location);
+                Log.LogMessage(logMessage);
 
                 Orion.LogString(message, location, forceLogging);
             }
@@ -144,8 +144,8 @@ namespace WDTransportMyCloud.Factories
         {
             if (Orion.IsLogging || forceLogging)
             {
-                string message2 = string.Format(@"{0}{1}", string.IsNullOrEmpty(message) ? string.Empty : message.Replace("\0", string.Empty), string.IsNullOrEmpty(location) ? string.Empty : " Location=" + location);
-                Log.LogError(message2);
+                string logMessage = string.Format(@"{0}{1}", string.IsNullOrEmpty(message) ? string.Empty : message.Replace("\0", string.Empty), string.IsNullOrEmpty(location) ? string.Empty : " Location=" + location);
+                Log.LogError(logMessage);
 
                 Orion.LogError(message, location, forceLogging);
             }

@@ -420,8 +420,7 @@ namespace WDTransportMyCloud.Functions
         {
             // The name is joined under this folder. Null or empty names throw
             // NullReferenceException.
-            var file = new MyCloudFile(this, name);
-            return file;
+            return new MyCloudFile(this, name);
         }
 
         /// <summary>
@@ -432,8 +431,7 @@ namespace WDTransportMyCloud.Functions
         public IFolder Folder(string path)
         {
             // The child path gets a trailing separator and inherits this folder's session.
-            var folder = new MyCloudFolder(this, path);
-            return folder;
+            return new MyCloudFolder(this, path);
         }
 
         /// <summary>
