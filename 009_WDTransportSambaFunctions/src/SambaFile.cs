@@ -105,8 +105,7 @@ namespace WDTransportSamba.Functions
             if (!overwrite && (PathHelper is SambaPath) && ((SambaPath)PathHelper).GetExists(PathHelper.GetAbsolutePath(path), null))
             {
                 // HRESULT_FROM_WIN32(ERROR_ALREADY_EXISTS)
-                uint hresult = 0x800700B7;
-                Marshal.ThrowExceptionForHR((int)hresult);
+                ThrowAlreadyExistsException();
             }
 
             // The time is stamped before the move, so it travels with the file even if the move

@@ -144,8 +144,7 @@ namespace WDTransportSamba.Functions
             if (!overwrite && (PathHelper is SambaPath) && ((SambaPath)PathHelper).GetExists(PathHelper.GetAbsolutePath(path), null))
             {
                 // HRESULT_FROM_WIN32(ERROR_ALREADY_EXISTS)
-                uint hresult = 0x800700B7;
-                Marshal.ThrowExceptionForHR((int)hresult);
+                ThrowAlreadyExistsException();
             }
 
             if (modifiedTimeUTC.HasValue)

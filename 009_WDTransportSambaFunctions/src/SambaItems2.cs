@@ -38,8 +38,7 @@ namespace WDTransportSamba.Functions
             // An empty or null name lists the bound folder itself; any other name is joined to its
             // transport path with a backslash and resolved as a child folder.
             var targetFolder = (string.IsNullOrEmpty(folder)) ? Folder : Folder.Folder(Folder.PathHelper.Combine(Folder.TransportPath, folder, '\\'));
-            var items = new SambaItems(targetFolder, By, Find);
-            return items;
+            return new SambaItems(targetFolder, By, Find);
         }
     }
 }

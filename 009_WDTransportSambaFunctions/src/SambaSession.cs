@@ -186,8 +186,7 @@ namespace WDTransportSamba.Functions
         {
             get
             {
-                var version = System.Environment.Version;
-                return version;
+                return System.Environment.Version;
             }
         }
 

@@ -62,8 +62,7 @@ namespace WDTransportSamba.Functions
 
         internal static IStream OpenReadWrite(IFile file, System.IO.FileMode mode, System.IO.FileShare share, WinApi.FileAttributes attributes)
         {
-            var stream = CreateFile(file, WinApi.FileAccess.ReadWrite, share, mode, attributes);
-            return stream;
+            return CreateFile(file, WinApi.FileAccess.ReadWrite, share, mode, attributes);
         }
 
         internal static IStream CreateNew(IFile file, WinApi.FileAccess access, System.IO.FileShare share, WinApi.FileAttributes attributes, ulong size)
@@ -95,8 +94,7 @@ namespace WDTransportSamba.Functions
 
         public override Task<int> ReadAsync(byte[] buffer, int count, CancellationToken cancellationToken)
         {
-            Task<int> task = Task<int>.Factory.StartNew(() => Read(buffer, count), cancellationToken);
-            return task;
+            return Task<int>.Factory.StartNew(() => Read(buffer, count), cancellationToken);
         }
 
         public override int Read(byte[] array, int count)
@@ -112,8 +110,7 @@ namespace WDTransportSamba.Functions
 
         public override Task<int> WriteAsync(byte[] buffer, int count, CancellationToken cancellationToken, DateTime? lastModified = null)
         {
-            Task<int> task = Task<int>.Factory.StartNew(() => Write(buffer, count, lastModified), cancellationToken);
-            return task;
+            return Task<int>.Factory.StartNew(() => Write(buffer, count, lastModified), cancellationToken);
         }
 
         public override int Write(byte[] array, int count, DateTime? lastModified = null)
