@@ -100,8 +100,7 @@ namespace WDTransport.Factories
         public static bool IsCloudDeviceSesion(ISession session)
         {
             Type sessionType = session.GetType();
-            bool result = CloudDeviceSessionTypeList.Any<Type>(t => t == sessionType);
-            return result;
+            return CloudDeviceSessionTypeList.Any<Type>(t => t == sessionType);
         }
 
         #endregion
