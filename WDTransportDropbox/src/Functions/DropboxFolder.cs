@@ -39,8 +39,7 @@ namespace WDTransportDropbox.Functions
         private Func<IFolder, FilterBy, string, IItems<IItem>> asyncItems = new Func<IFolder, FilterBy, string, IItems<IItem>>(
             (IFolder folder, FilterBy by, string find) =>
             {
-                DropboxItems items = new DropboxItems(folder, by, find);
-                return items;
+                return new DropboxItems(folder, by, find);
             }
         );
 
