@@ -193,7 +193,7 @@ namespace WDTransportDropbox.Functions
                 if(!overwrite)
                 {
                     // E_FILEALREADYEXISTS
-                    uint hr = (uint)(((FACILITY_WIN32 << 16) | ERROR_ALREADY_EXISTS) | 0x80000000);
+                    uint hr = ((FACILITY_WIN32 << 16) | ERROR_ALREADY_EXISTS) | 0x80000000;
                     // Gives 0x800700B7: facility 7 shifted left 16 is 0x70000, OR 183 (0xB7), with
                     // the failure bit set.
                     Marshal.ThrowExceptionForHR(unchecked((int)hr));
