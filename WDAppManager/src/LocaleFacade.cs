@@ -70,7 +70,7 @@ namespace WDAppManager
         /// <summary>
         /// Passes null, typed to pick the XmlDataProvider overload.
         /// </summary>
-        public CultureInfo[] GetCultures() { return LocaleMgr.Instance.GetCultures((XmlDataProvider)null); }
+        public CultureInfo[] GetCultures() { return LocaleMgr.Instance.GetCultures(null); }
 
         public string FontFamily { get { return LocaleMgr.Instance.Font.Source; } }
 
