@@ -230,7 +230,7 @@ namespace WDTransportBaidu.Functions
                 // Exists.... Delete, or fire exception.
                 if(overwrite)
                 {
-                    ((WDTransport.Functions.IItem)newFolder).Delete();
+                    newFolder.Delete();
                 }
                 else
                 {
