@@ -929,7 +929,7 @@ namespace WDTransportMyCloud.Factories
                 {
                     orionSession.DataPath = DataPath;
 
-                    ((ISessionAuthentication)orionSession).Authorize(RequestOrionCredentials);
+                    orionSession.Authorize(RequestOrionCredentials);
 
                     // Other session will be using this connection.
                     if (Url != null)
@@ -1010,8 +1010,8 @@ namespace WDTransportMyCloud.Factories
 
                             samba.Url = Url;
 
-                            ((ISessionAuthentication)samba).Authorize(RequestSambaCredentials);
-                            ((ISessionAuthentication)samba).Login();
+                            samba.Authorize(RequestSambaCredentials);
+                            samba.Login();
 
                             SambaSession = samba;
 
