@@ -68,8 +68,8 @@ namespace WDTransportDropbox.Functions
                 while(index < count)
                 {
                     // Bytes left to read...
-                    int read2 = count - index;
-                    int actuallyRead = stream.Read(buffer, index, read2);
+                    int remaining = count - index;
+                    int actuallyRead = stream.Read(buffer, index, remaining);
                     if(actuallyRead <= 0)
                         break;
 
