@@ -165,14 +165,14 @@ namespace WDTransportBaidu.Functions
             {
                 // Append myself to original path.
                 string friendlyPath = PathHelper.GetFriendlyPath(path);
-                string tmp = Parent.FullName;
+                string parentPath = Parent.FullName;
                 // Ensures exactly one separator between parent and child, e.g. "\a" + "b" gives
                 // "\a\b".
-                if(!tmp.EndsWith(@"\"))
+                if(!parentPath.EndsWith(@"\"))
                 {
-                    tmp += @"\";
+                    parentPath += @"\";
                 }
-                FullName = tmp + friendlyPath;
+                FullName = parentPath + friendlyPath;
             }
 
             // Get API path
