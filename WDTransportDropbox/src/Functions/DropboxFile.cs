@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using WDTransport.Functions;
@@ -13,13 +12,6 @@ namespace WDTransportDropbox.Functions
         : DropboxItem
         , IFile
     {
-        /// <summary>
-        /// Facility and code for the Win32 "already exists" error, combined into an HRESULT by
-        /// CheckOverwrite.
-        /// </summary>
-        const int FACILITY_WIN32 = 7;
-        const int ERROR_ALREADY_EXISTS = 183;
-
         /// <summary>
         /// Construct a new DropboxFile instance
         /// </summary>
@@ -192,11 +184,7 @@ namespace WDTransportDropbox.Functions
             {
                 if(!overwrite)
                 {
-                    // E_FILEALREADYEXISTS
-                    uint hr = ((FACILITY_WIN32 << 16) | ERROR_ALREADY_EXISTS) | 0x80000000;
-                    // Gives 0x800700B7: facility 7 shifted left 16 is 0x70000, OR 183 (0xB7), with
-                    // the failure bit set.
-                    Marshal.ThrowExceptionForHR(unchecked((int)hr));
+                    ThrowAlreadyExistsException();
                 }
                 Delete();
             }
